@@ -1,0 +1,42 @@
+using System;
+
+namespace DLM
+{
+    public class Phase
+    {
+        public static readonly byte Min = 1;
+        public static readonly byte Max = 3;
+
+        public byte Value { get; }
+
+        /// <summary>
+        /// Allowed phases are 1 to 3. Any other value, including one from an implicit uint
+        /// conversion, throws ArgumentOutOfRangeException.
+        /// </summary>
+        public Phase(uint value)
+        {
+            if (value < Min || value > Max)
+            {
+                throw new ArgumentOutOfRangeException(nameof(value), value, $"value {value} is not in allowed range [{Min}..{Max}]");
+            }
+
+            Value = (byte) value;
+        }
+
+        public static implicit operator uint(Phase phaseNumber)
+        {
+            return phaseNumber.Value;
+        }
+
+        public static implicit operator Phase(uint rawValue)
+        {
+            return new Phase(rawValue);
+        }
+
+        public override string ToString()
+        {
+            // Formats phase 2 as "L2".
+            return $"L{Value}";
+        }
+    }
+}

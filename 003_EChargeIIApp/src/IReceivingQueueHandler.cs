@@ -1,0 +1,7 @@
+namespace EChargeIIApp
+{
+    public interface IReceivingQueueHandler
+    {
+        void HandleRequest(ReqData reqData);
+    }
+}

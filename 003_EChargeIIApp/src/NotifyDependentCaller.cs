@@ -1,0 +1,8 @@
+namespace EChargeIIApp
+{
+    public enum NotifyDependentCaller
+    {
+        Disabled = 0,
+        Enabled = 1
+    }
+}

@@ -1,0 +1,9 @@
+namespace EChargeIIApp.Tools
+{
+    public enum ValueLogType
+    {
+        None = 0,
+        ChangedOnly = 1,
+        Always = 2,
+    }
+}

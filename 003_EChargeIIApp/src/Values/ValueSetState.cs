@@ -1,0 +1,10 @@
+namespace EChargeIIApp.Values
+{
+    public enum ValueSetState
+    {
+        Undefined,
+        ChangedInternal,
+        ChangedKnx,
+        Unchanged
+    }
+}
