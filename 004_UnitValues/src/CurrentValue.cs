@@ -36,6 +36,10 @@ namespace UnitValues
             Difference = Math.Abs(Value * 0.00001d);
         }
 
+        public CurrentValue(double ampere) : this(ampere, CurrentUnit.Ampere)
+        {
+        }
+
         /// <summary>
         /// Power is divided by the phase voltage, so 2300 W gives 10 A.
         /// </summary>

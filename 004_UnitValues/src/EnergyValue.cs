@@ -28,6 +28,10 @@ namespace UnitValues
             Difference = Math.Abs(Value * 0.00001d);
         }
 
+        public EnergyValue(double wattHour) : this(wattHour, EnergyUnit.WattHour)
+        {
+        }
+
         public double AsKiloWattHour =>
             Unit != EnergyUnit.KiloWattHour ? Value / 1000 : Value;
 

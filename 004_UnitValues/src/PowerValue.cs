@@ -33,6 +33,10 @@ namespace UnitValues
             Difference = Math.Abs(Value * 0.00001d);
         }
 
+        public PowerValue(double watt) : this(watt, PowerUnit.Watt)
+        {
+        }
+
         /// <summary>
         /// Current is multiplied by the phase voltage, so 10 A gives 2300 W and 500 mA gives 115 W.
         /// </summary>
