@@ -3,7 +3,6 @@
 using System;
 using ChargePoint.Events;
 using ChargePoint.Interfaces;
-using Scheduler;
 using ErrorHandler;
 using log4net;
 using Modbus.Device;

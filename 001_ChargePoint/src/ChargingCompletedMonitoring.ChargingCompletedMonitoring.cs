@@ -3,8 +3,8 @@
 namespace ChargePoint
 {
     using System;
-    using ChargePoint.Events;
-    using ChargePoint.Interfaces;
+    using global::ChargePoint.Events;
+    using global::ChargePoint.Interfaces;
     using log4net;
     using UnitValues;
 

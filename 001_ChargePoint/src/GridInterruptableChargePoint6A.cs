@@ -129,11 +129,11 @@ namespace ChargePoint
                 switch (state)
                 {
                     case InterruptionState.Interrupted:
+                        if (!_interruptedGrid)
+                        {
+                            _lastCurrentLimits = _base.LoadCurrentLimits;
+                        }
                         _interruptedGrid = true;
-                        // The limits are saved on every Interrupted call, so a second Interrupted
-                        // in a row overwrites the saved limits with the already raised 6 A
-                        // minimum.
-                        _lastCurrentLimits = _base.LoadCurrentLimits;
                         _base.LoadCurrentLimits = new CurrentLimits(INTERRUPTION_CURRENT, _lastCurrentLimits.Max);
                         // A target at or below 6 A, or an unknown target, is left untouched.
                         if (_targetChargingCurrentSetpoint != null && _targetChargingCurrentSetpoint > INTERRUPTION_CURRENT)

@@ -9,6 +9,10 @@ namespace ChargePoint
     {
         public static readonly byte Min = 1;
         public static readonly byte Max = 255;
+        /// <summary>
+        /// Socket unit of a single-socket Alfen station (the station part is unit 200).
+        /// </summary>
+        public static readonly ModbusIndividualAddress AlfenEve = new ModbusIndividualAddress(1);
 
         private byte _value;
         public byte Value { get { return _value; } }

@@ -7,7 +7,6 @@ namespace ChargePoint.Implementations
     using log4net;
     using ModbusCommunicationManager;
     using ModbusCommunicationManager.Settings;
-    using ModbusCommunicationManager.MetaData;
     using Schedulers;
     using Timers;
     using UnitValues;
@@ -100,7 +99,7 @@ namespace ChargePoint.Implementations
         {
             // Fetched on every check; throwing here signals that no connection exists.
             this.modbusMaster = this.modbusCommManager.GetModbusAscii(
-                new ModbusSerialSettings(true, 3, SupportedBaudrates.BaudRate38400));
+                new ModbusSerialSettings(true, 3, SupportedBaudrates.Baudrate38400));
 
             if (this.modbusMaster == null)
             {
@@ -232,7 +231,7 @@ namespace ChargePoint.Implementations
             else
             {
                 Logger.Error($"Can't read register {register}: {ex.Message}");
-                this.SetError(ChargePointErrors.ModbusError, register);
+                this.SetError(ChargePointErrors.ChargePointCommunicationFault, register);
             }
         }
 
@@ -258,11 +257,11 @@ namespace ChargePoint.Implementations
                 {
                     Logger.Error(
                         $"Can't read {register}: Wrong register address received for {register}, got {registerReceived}");
-                    this.SetError(ErrorHandler.ChargePointErrors.ModbusError, register);
+                    this.SetError(ErrorHandler.ChargePointErrors.ChargePointCommunicationFault, register);
                     return null;
                 }
 
-                this.SetError(ErrorHandler.ChargePointErrors.None, register);
+                this.SetError(ErrorHandler.ChargePointErrors.NoChargePointError, register);
 
                 return response;
             }
@@ -310,11 +309,11 @@ namespace ChargePoint.Implementations
             {
                 Logger.Error($"Can't write register {register}: {e}");
 
-                this.SetError(ErrorHandler.ChargePointErrors.ModbusError, register);
+                this.SetError(ErrorHandler.ChargePointErrors.ChargePointCommunicationFault, register);
                 return false;
             }
 
-            this.SetError(ErrorHandler.ChargePointErrors.None, register);
+            this.SetError(ErrorHandler.ChargePointErrors.NoChargePointError, register);
             return true;
         }
 
@@ -342,7 +341,7 @@ namespace ChargePoint.Implementations
             var conn = (CarConnection)(((result[1] & 0b1000000000000000) == 0b1000000000000000) ? 1 : 0);
             this.OnCarConnectionChanged(new CarConnectionEventArgs(conn));
             // then check charge point status
-            if (this.Interruption == InterruptionState.Inactive &&
+            if (this.Interruption == InterruptionState.Interrupted &&
                 chargePointStatus > ChargePointStatus.NotAvailable &&
                 chargePointStatus < ChargePointStatus.Error)
             {
@@ -377,12 +376,12 @@ namespace ChargePoint.Implementations
             {
                 // The raw state code is passed as the fault code so the cause can be seen.
                 this.OnFaultStateChanged(new FaultStateEventArgs(new FaultState((uint)state, 0, 0, 0)));
-                this.SetInternalError?.Invoke(InternalChargePointErrorState.Active);
+                this.SetInternalError?.Invoke(InternalChargePointErrorState.Error);
             }
             else
             {
                 this.OnFaultStateChanged(new FaultStateEventArgs(new FaultState(0, 0, 0, 0)));
-                this.SetInternalError?.Invoke(InternalChargePointErrorState.Inactive);
+                this.SetInternalError?.Invoke(InternalChargePointErrorState.NoError);
             }
 
             // read charging current
@@ -542,7 +541,7 @@ namespace ChargePoint.Implementations
         }
 
         /// <summary>
-        /// Only Inactive (pause) and Continued (resume) are accepted. Interruption is updated only
+        /// Only Interrupted (pause) and Continued (resume) are accepted. Interruption is updated only
         /// when the write succeeds, so a failed write leaves the old state.
         /// </summary>
         public override void SwitchInterruptionState(InterruptionState state)
@@ -556,7 +555,7 @@ namespace ChargePoint.Implementations
                     this.SetError(ErrorHandler.ChargePointErrors.ValueOutOfRange, RegisterModifyState);
                     return;
 
-                case InterruptionState.Inactive:
+                case InterruptionState.Interrupted:
                     value = RegisterValueInterruptedState;
                     break;
                 case InterruptionState.Continued:

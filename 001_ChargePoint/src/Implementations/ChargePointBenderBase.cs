@@ -4,7 +4,6 @@ using ChargePoint.Exceptions;
 using ChargePoint.Events;
 using ChargePoint.Interfaces;
 using ErrorHandler;
-using ModbusCommunicationManager.Extensions;
 using ModbusCommunicationManager.Settings;
 using Schedulers;
 using Timers;
@@ -261,7 +260,7 @@ namespace ChargePoint.Implementations
             else
             {
                 Logger.Error($"Can't read {register}: {ex.Message}");
-                SetError(ChargePointErrors.ModbusReadFailed, register, ModbusDirection.Reading);
+                SetError(ChargePointErrors.ChargePointCommunicationFault, register, ModbusDirection.Reading);
             }
         }
 
@@ -278,7 +277,7 @@ namespace ChargePoint.Implementations
                 }
 
                 // A successful read clears any earlier Modbus error for this register.
-                SetError(ChargePointErrors.ModbusOK, register, ModbusDirection.Reading);
+                SetError(ChargePointErrors.NoChargePointError, register, ModbusDirection.Reading);
 
                 return data;
             }
@@ -353,15 +352,15 @@ namespace ChargePoint.Implementations
                 else
                 {
                     Logger.Error($"Can't write register {register}: {ex.Message}");
-                    // Write failures are reported with the ModbusReadFailed code; the direction
+                    // Write failures are reported with the ChargePointCommunicationFault code; the direction
                     // bit passed to SetError is what separates them from reads.
-                    SetError(ChargePointErrors.ModbusReadFailed, register, ModbusDirection.Writing);
+                    SetError(ChargePointErrors.ChargePointCommunicationFault, register, ModbusDirection.Writing);
                 }
 
                 return false;
             }
 
-            SetError(ChargePointErrors.ModbusOK, register, ModbusDirection.Writing);
+            SetError(ChargePointErrors.NoChargePointError, register, ModbusDirection.Writing);
 
             return true;
         }
@@ -381,11 +380,11 @@ namespace ChargePoint.Implementations
             {
                 max = data[0];
                 sum = data[0];
-                OnChargingCurrentL1Changed(new ChargingCurrentEventArgs(new CurrentValue(data[0], CurrentUnit.Milliampere)));
+                OnChargingCurrentL1Changed(new ChargingCurrentEventArgs(new CurrentValue(data[0], CurrentUnit.MilliAmpere)));
             }
             else
             {
-                OnChargingCurrentL1Changed(new ChargingCurrentEventArgs(new CurrentValue(double.NaN, CurrentUnit.Milliampere)));
+                OnChargingCurrentL1Changed(new ChargingCurrentEventArgs(new CurrentValue(double.NaN, CurrentUnit.MilliAmpere)));
             }
 
             if (data[1] != uint.MaxValue)
@@ -401,11 +400,11 @@ namespace ChargePoint.Implementations
                 // sum + x is null while sum is null, so ?? starts the sum at this phase when L1
                 // had no value.
                 sum = sum + data[1] ?? data[1];
-                OnChargingCurrentL2Changed(new ChargingCurrentEventArgs(new CurrentValue(data[1], CurrentUnit.Milliampere)));
+                OnChargingCurrentL2Changed(new ChargingCurrentEventArgs(new CurrentValue(data[1], CurrentUnit.MilliAmpere)));
             }
             else
             {
-                OnChargingCurrentL2Changed(new ChargingCurrentEventArgs(new CurrentValue(double.NaN, CurrentUnit.Milliampere)));
+                OnChargingCurrentL2Changed(new ChargingCurrentEventArgs(new CurrentValue(double.NaN, CurrentUnit.MilliAmpere)));
             }
 
             if (data[2] != uint.MaxValue)
@@ -419,33 +418,33 @@ namespace ChargePoint.Implementations
                     max = data[2];
                 }
                 sum = sum + data[2] ?? data[2];
-                OnChargingCurrentL3Changed(new ChargingCurrentEventArgs(new CurrentValue(data[2], CurrentUnit.Milliampere)));
+                OnChargingCurrentL3Changed(new ChargingCurrentEventArgs(new CurrentValue(data[2], CurrentUnit.MilliAmpere)));
             }
             else
             {
-                OnChargingCurrentL3Changed(new ChargingCurrentEventArgs(new CurrentValue(double.NaN, CurrentUnit.Milliampere)));
+                OnChargingCurrentL3Changed(new ChargingCurrentEventArgs(new CurrentValue(double.NaN, CurrentUnit.MilliAmpere)));
             }
 
             // Only a real highest-phase current is forwarded to charging-completed monitoring; an
             // all-NaN read is not forwarded.
             if (max == null)
             {
-                OnChargingCurrentHighestPhaseValueChanged(new ChargingCurrentEventArgs(new CurrentValue(double.NaN, CurrentUnit.Milliampere)));
+                OnChargingCurrentHighestPhaseValueChanged(new ChargingCurrentEventArgs(new CurrentValue(double.NaN, CurrentUnit.MilliAmpere)));
             }
             else
             {
-                CurrentValue current = new CurrentValue(max.Value, CurrentUnit.Milliampere);
+                CurrentValue current = new CurrentValue(max.Value, CurrentUnit.MilliAmpere);
                 OnChargingCurrentHighestPhaseValueChanged(new ChargingCurrentEventArgs(current));
                 ForwardChargingCurrentToChargingCompletedMonitoring(current);
             }
 
             if (sum == null)
             {
-                OnChargingCurrentSumChanged(new ChargingCurrentEventArgs(new CurrentValue(double.NaN, CurrentUnit.Milliampere)));
+                OnChargingCurrentSumChanged(new ChargingCurrentEventArgs(new CurrentValue(double.NaN, CurrentUnit.MilliAmpere)));
             }
             else
             {
-                CurrentValue current = new CurrentValue(sum.Value, CurrentUnit.Milliampere);
+                CurrentValue current = new CurrentValue(sum.Value, CurrentUnit.MilliAmpere);
                 OnChargingCurrentSumChanged(new ChargingCurrentEventArgs(current));
             }
         }
@@ -685,11 +684,11 @@ namespace ChargePoint.Implementations
             // Any nonzero fault word marks the internal error active; all four zero clears it.
             if (data[0] != 0 || data[1] != 0 || data[2] != 0 || data[3] != 0)
             {
-                SetInternalError(InternalChargePointErrorState.Active);
+                SetInternalError(InternalChargePointErrorState.Error);
             }
             else
             {
-                SetInternalError(InternalChargePointErrorState.Inactive);
+                SetInternalError(InternalChargePointErrorState.NoError);
             }
 
             // The words are passed in reverse order with each byte-swapped, e.g. 0x11223344
@@ -799,8 +798,8 @@ namespace ChargePoint.Implementations
             var charging = status == ChargePointStatus.Charging || status == ChargePointStatus.ChargingAndVentilation;
 
             OnChargingStateChanged(new OperatingStateEventArgs(charging
-                ? OperatingState.On
-                : OperatingState.Off));
+                ? OperatingState.Started
+                : OperatingState.Stopped));
 
             // Forward the car connection to the monitoring only if the state changed
             if (!_lastCarConnectionState.HasValue || _lastCarConnectionState != carConnection || _lastChargingState != charging)
@@ -937,7 +936,7 @@ namespace ChargePoint.Implementations
             if (setpoint.AsAmpere < UInt16.MinValue || setpoint.AsAmpere > UInt16.MaxValue)
             {
                 Logger.Error($"ChargingCurrent out of range (<{UInt16.MinValue} or >{UInt16.MaxValue}): {setpoint.ToAmpereString()}");
-                SetError(ChargePointErrors.ModbusSetpointOutOfRange, 0x03e8, ModbusDirection.Writing);
+                SetError(ChargePointErrors.ValueOutOfRange, 0x03e8, ModbusDirection.Writing);
                 return;
             }
 

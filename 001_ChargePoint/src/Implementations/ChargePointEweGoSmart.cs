@@ -1,5 +1,4 @@
 using System;
-using ChargePoint.CommunicationStrategies;
 using ChargePoint.Interfaces;
 using ModbusCommunicationManager;
 using Schedulers;

@@ -1,8 +1,5 @@
 using System.IO.Ports;
 using ChargePoint.Interfaces;
-using Connection.Interfaces;
-using ModbusCommands.Interfaces;
-using ModbusCommands.Implementations;
 using Schedulers;
 using Timers;
 

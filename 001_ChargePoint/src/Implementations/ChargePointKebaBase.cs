@@ -3,7 +3,6 @@ namespace ChargePoint.Implementations
     using System;
     using System.IO;
 
-    using global::ChargePoint.Enums;
     using global::ChargePoint.Events;
     using global::ChargePoint.Exceptions;
     using global::ChargePoint.Interfaces;
@@ -237,7 +236,7 @@ namespace ChargePoint.Implementations
             {
                 // Other exceptions (read problems)
                 this.Logger.Error(string.Format("Can't read register {0}: {1}", register, ex.Message));
-                this.SetError(ErrorHandler.ChargePointErrors.ReadError, register);
+                this.SetError(ErrorHandler.ChargePointErrors.ChargePointCommunicationFault, register);
             }
         }
 
@@ -284,7 +283,7 @@ namespace ChargePoint.Implementations
                 // error state untouched.
                 if (errorReporting)
                 {
-                    this.SetError(ErrorHandler.ChargePointErrors.NoError, register);
+                    this.SetError(ErrorHandler.ChargePointErrors.NoChargePointError, register);
                 }
 
                 // Combines the two 16-bit holding registers high word first: data[0]=0x0001,
@@ -338,13 +337,13 @@ namespace ChargePoint.Implementations
                 {
                     // Other exceptions (write problems)
                     this.Logger.Error(string.Format("Can't write register {0}: {1}", register, ex));
-                    this.SetError(ErrorHandler.ChargePointErrors.ReadError, register);
+                    this.SetError(ErrorHandler.ChargePointErrors.ChargePointCommunicationFault, register);
                 }
 
                 return false;
             }
 
-            this.SetError(ErrorHandler.ChargePointErrors.NoError, register);
+            this.SetError(ErrorHandler.ChargePointErrors.NoChargePointError, register);
             return true;
         }
 
@@ -397,10 +396,10 @@ namespace ChargePoint.Implementations
 
             var status = this.ParseChargePointStatus(chargingState.Value, cableState.Value);
 
-            // While an interruption is active, a reported state between Available and Automatic in
+            // While an interruption is active, a reported state between Available and Interrupted in
             // enum order is not accepted as a real resume. Register 5014 is written with 0 to stay
             // paused, and the status is still reported below.
-            if (this.Interruption == InterruptionState.Active && status > ChargePointStatus.Available && status < ChargePointStatus.Automatic)
+            if (this.Interruption == InterruptionState.Interrupted && status > ChargePointStatus.Available && status < ChargePointStatus.Interrupted)
             {
                 if (this.WriteRegister(5014, (ushort)0))
                 {
@@ -416,9 +415,9 @@ namespace ChargePoint.Implementations
 
             this.OnStatusChanged(new StatusEventArgs(status));
 
-            var operatingState = status == ChargePointStatus.Charging || status == ChargePointStatus.Pending || status == ChargePointStatus.Finished;
+            var operatingState = status == ChargePointStatus.Charging || status == ChargePointStatus.ChargingAndVentilation || status == ChargePointStatus.ChargingWithReducedCurrent;
 
-            this.OnChargingStateChanged(new OperatingStateEventArgs(operatingState ? OperatingState.Active : OperatingState.Inactive));
+            this.OnChargingStateChanged(new OperatingStateEventArgs(operatingState ? OperatingState.Started : OperatingState.Stopped));
 
             // The charging-completed monitor is told only about changes. The first poll always
             // forwards, because _lastCarConnection starts as null, and ReInitModbusConnection does
@@ -452,7 +451,7 @@ namespace ChargePoint.Implementations
 
                 if (retChargingCurrentValue != null)
                 {
-                    var currentValue = new CurrentValue((double)retChargingCurrentValue.Value, CurrentUnit.Millliampere);
+                    var currentValue = new CurrentValue((double)retChargingCurrentValue.Value, CurrentUnit.MilliAmpere);
 
                     var correctedValue = currentValue;
 
@@ -500,14 +499,14 @@ namespace ChargePoint.Implementations
             var retCurrentL1Register = this.ReadUint32Register(1008, this.HandleReadExceptionWithErrorReporting);
             if (retCurrentL1Register != null)
             {
-                this.OnChargingCurrentL1Changed(new ChargingCurrentEventArgs(new CurrentValue((double)retCurrentL1Register.Value, CurrentUnit.Millliampere)));
+                this.OnChargingCurrentL1Changed(new ChargingCurrentEventArgs(new CurrentValue((double)retCurrentL1Register.Value, CurrentUnit.MilliAmpere)));
                 highestCurrent = sumCurrent = retCurrentL1Register;
             }
 
             var retCurrentL2Register = this.ReadUint32Register(1010, this.HandleReadExceptionWithErrorReporting);
             if (retCurrentL2Register != null)
             {
-                this.OnChargingCurrentL2Changed(new ChargingCurrentEventArgs(new CurrentValue((double)retCurrentL2Register.Value, CurrentUnit.Millliampere)));
+                this.OnChargingCurrentL2Changed(new ChargingCurrentEventArgs(new CurrentValue((double)retCurrentL2Register.Value, CurrentUnit.MilliAmpere)));
 
                 // The highest and sum values include only the phases that were read, so a failed
                 // phase read silently drops out of both.
@@ -518,7 +517,7 @@ namespace ChargePoint.Implementations
             var retCurrentL3Register = this.ReadUint32Register(1012, this.HandleReadExceptionWithErrorReporting);
             if (retCurrentL3Register != null)
             {
-                this.OnChargingCurrentL3Changed(new ChargingCurrentEventArgs(new CurrentValue((double)retCurrentL3Register.Value, CurrentUnit.Millliampere)));
+                this.OnChargingCurrentL3Changed(new ChargingCurrentEventArgs(new CurrentValue((double)retCurrentL3Register.Value, CurrentUnit.MilliAmpere)));
 
                 highestCurrent = highestCurrent.HasValue ? (highestCurrent < retCurrentL3Register ? retCurrentL3Register : highestCurrent) : retCurrentL3Register;
                 sumCurrent = !sumCurrent.HasValue ? retCurrentL3Register : sumCurrent + retCurrentL3Register;
@@ -526,7 +525,7 @@ namespace ChargePoint.Implementations
 
             if (highestCurrent != null)
             {
-                var retCurrentValue = new CurrentValue((double)highestCurrent, CurrentUnit.Millliampere);
+                var retCurrentValue = new CurrentValue((double)highestCurrent, CurrentUnit.MilliAmpere);
                 this.OnChargingCurrentHighestPhaseValueChanged(new ChargingCurrentEventArgs(retCurrentValue));
                 this.ForwardChargingCurrentToChargingCompletedMonitoring(retCurrentValue);
             }
@@ -560,7 +559,7 @@ namespace ChargePoint.Implementations
 
             if (sumCurrent != null)
             {
-                var retCurrentValue = new CurrentValue((double)sumCurrent, CurrentUnit.Millliampere);
+                var retCurrentValue = new CurrentValue((double)sumCurrent, CurrentUnit.MilliAmpere);
                 this.OnChargingCurrentSumChanged(new ChargingCurrentEventArgs(retCurrentValue));
             }
         }
@@ -601,8 +600,8 @@ namespace ChargePoint.Implementations
 
                     // Both version registers are cleared, since a failure may have been recorded
                     // on either of them earlier.
-                    this.SetError(ErrorHandler.ChargePointErrors.NoError, 1013);
-                    this.SetError(ErrorHandler.ChargePointErrors.NoError, 1018);
+                    this.SetError(ErrorHandler.ChargePointErrors.NoChargePointError, 1013);
+                    this.SetError(ErrorHandler.ChargePointErrors.NoChargePointError, 1018);
                 }
                 else
                 {
@@ -613,15 +612,15 @@ namespace ChargePoint.Implementations
                         this._modbusProtocolVersion = ProtocolVersion.V101;
                         this.Logger.Debug("Modbus protocol version v1.01 found");
 
-                        this.SetError(ErrorHandler.ChargePointErrors.NoError, 1013);
-                        this.SetError(ErrorHandler.ChargePointErrors.NoError, 1018);
+                        this.SetError(ErrorHandler.ChargePointErrors.NoChargePointError, 1013);
+                        this.SetError(ErrorHandler.ChargePointErrors.NoChargePointError, 1018);
                     }
                     else
                     {
                         // Set ReadError for v1.01 because we don't intend to check v1.02 register for update anymore
                         this.Logger.Debug("No compatible Modbus protocol version found");
                         // Only 1013 is marked, because the probe of 1018 never reports errors.
-                        this.SetError(ErrorHandler.ChargePointErrors.ReadError, 1013);
+                        this.SetError(ErrorHandler.ChargePointErrors.ChargePointCommunicationFault, 1013);
                     }
                 }
             }
@@ -660,7 +659,7 @@ namespace ChargePoint.Implementations
             if (retRegister != null)
             {
                 // The register counts tenths of a watt-hour: 12345 becomes 1234.5 Wh.
-                var energyValue = new EnergyValue(retRegister.Value * 0.1, EnergyUnit.WattHours);
+                var energyValue = new EnergyValue(retRegister.Value * 0.1, EnergyUnit.WattHour);
 
                 this.OnEnergyConsumptionLastChargeChanged(new EnergyConsumptionEventArgs(energyValue));
             }
@@ -671,7 +670,7 @@ namespace ChargePoint.Implementations
             var retRegister = this.ReadUint32Register(1036, this.HandleReadExceptionWithErrorReporting);
             if (retRegister != null)
             {
-                var energyValue = new EnergyValue(retRegister.Value * 0.1, EnergyUnit.WattHours);
+                var energyValue = new EnergyValue(retRegister.Value * 0.1, EnergyUnit.WattHour);
 
                 this.OnTotalEnergyConsumptionChanged(new EnergyConsumptionEventArgs(energyValue));
             }
@@ -689,7 +688,7 @@ namespace ChargePoint.Implementations
             var faultState = new FaultState(retRegister.Value, 0, 0, 0);
             this.OnFaultStateChanged(new FaultStateEventArgs(faultState));
             // Any nonzero fault code sets the internal error state; only 0 clears it.
-            this.SetInternalError(retRegister == 0 ? InternalChargePointErrorState.NoInternalError : InternalChargePointErrorState.ErrorState);
+            this.SetInternalError(retRegister == 0 ? InternalChargePointErrorState.NoError : InternalChargePointErrorState.Error);
         }
 
         private void ReadRFIDRegisters()
@@ -709,9 +708,9 @@ namespace ChargePoint.Implementations
 
             // Interruption is changed only after the device accepted the write, so a failed write
             // keeps the local state in step with the device.
-            if (this.WriteRegister(5014, (ushort)(state ? InterruptionState.Continued : InterruptionState.Active)))
+            if (this.WriteRegister(5014, (ushort)(state ? InterruptionState.Continued : InterruptionState.Interrupted)))
             {
-                this.Interruption = state ? InterruptionState.Continued : InterruptionState.Active;
+                this.Interruption = state ? InterruptionState.Continued : InterruptionState.Interrupted;
             }
             else
             {
@@ -740,7 +739,7 @@ namespace ChargePoint.Implementations
             if (setpoint.AsMilliAmpere < 6000 || setpoint.AsMilliAmpere > 63000)
             {
                 this.Logger.Error("ChargingCurrent out of range (<6000mA or >63000mA): " + setpoint);
-                this.SetError(ErrorHandler.ChargePointErrors.ValueRangeError, 5004);
+                this.SetError(ErrorHandler.ChargePointErrors.ValueOutOfRange, 5004);
                 return;
             }
 

@@ -6,7 +6,6 @@ using ChargePoint.Events;
 using ChargePoint.Interfaces;
 using ErrorHandler;
 using log4net;
-using ModbusCommunicationManager.Interfaces;
 using ModbusCommunicationManager.Settings;
 using Schedulers;
 using Timers;
@@ -200,7 +199,7 @@ namespace ChargePoint.Implementations
                     throw new Exceptions.InvalidResponseLengthException(len, (uint?) buffer?.Length);
                 }
 
-                SetError(ChargePointErrors.Success, register, ModbusDirection.Reading);
+                SetError(ChargePointErrors.NoChargePointError, register, ModbusDirection.Reading);
                 return buffer;
             }
             catch (Exception ex) {
@@ -220,7 +219,7 @@ namespace ChargePoint.Implementations
             }
             else {
                 Logger.Error($"Can't read register {register}: {ex.Message}");
-                SetError(ChargePointErrors.Error, register, ModbusDirection.Reading);
+                SetError(ChargePointErrors.ChargePointCommunicationFault, register, ModbusDirection.Reading);
             }
         }
 
@@ -231,7 +230,7 @@ namespace ChargePoint.Implementations
                     throw new Exceptions.InvalidResponseLengthException(len, (uint?) buffer?.Length);
                 }
 
-                SetError(ChargePointErrors.Success, register, ModbusDirection.Reading);
+                SetError(ChargePointErrors.NoChargePointError, register, ModbusDirection.Reading);
                 return buffer;
             }
             catch (Exception ex) {
@@ -258,11 +257,11 @@ namespace ChargePoint.Implementations
                 bool[] buffer = modbusMaster.ReadInputs((byte) ClientId, register, (ushort) 1);
                 if (buffer == null || buffer.Length != len) {
                     Logger.Error($"Can't read discrete input register {register}: Wrong message length received for {register}, got {buffer?.Length} but expected {len}");
-                    SetError(ChargePointErrors.Error, register, ModbusDirection.Reading);
+                    SetError(ChargePointErrors.ChargePointCommunicationFault, register, ModbusDirection.Reading);
                     return null;
                 }
 
-                SetError(ChargePointErrors.Success, register, ModbusDirection.Reading);
+                SetError(ChargePointErrors.NoChargePointError, register, ModbusDirection.Reading);
                 return buffer[0];
             }
             catch (Exception ex) {
@@ -293,13 +292,13 @@ namespace ChargePoint.Implementations
                 }
                 else {
                     Logger.Error($"Can't write register {register}: {e}");
-                    SetError(ChargePointErrors.Error, register, ModbusDirection.Writing);
+                    SetError(ChargePointErrors.ChargePointCommunicationFault, register, ModbusDirection.Writing);
                 }
 
                 return false;
             }
 
-            SetError(ChargePointErrors.Success, register, ModbusDirection.Writing);
+            SetError(ChargePointErrors.NoChargePointError, register, ModbusDirection.Writing);
             return true;
         }
 
@@ -373,7 +372,7 @@ namespace ChargePoint.Implementations
             const ushort ENERGY_CONSUMPTION_LAST_CHARGE = 781;
             var energyConsumptionLast = ReadInputRegisters(ENERGY_CONSUMPTION_LAST_CHARGE, HandleReadException);
             if (energyConsumptionLast != null) {
-                var energy = new EnergyValue(energyConsumptionLast.Value, EnergyUnit.Watthour);
+                var energy = new EnergyValue(energyConsumptionLast.Value, EnergyUnit.WattHour);
                 OnEnergyConsumptionLastChargeChanged(new EnergyConsumptionEventArgs(energy));
             }
         }
@@ -384,7 +383,7 @@ namespace ChargePoint.Implementations
 
             TemperatureValue value;
             try {
-                value = new TemperatureValue((short) temperature[0], TemperatureUnit.Celsius);
+                value = new TemperatureValue((short) temperature[0], TemperatureUnit.DegCelsius);
             }
             catch (Exception ex) {
                 Logger.Error($"Error while converting temperature value. ex: {ex.Message}");
@@ -395,7 +394,7 @@ namespace ChargePoint.Implementations
             // unchanged.
             if (value.AsDegCelsius < -55 || value.AsDegCelsius > 125) {
                 Logger.Error($"Internal Temperature is not in specification range (x >= -55, x <= 125), got: {value}");
-                OnInternalTemperatureChanged(new TemperatureEventArgs(new TemperatureValue(Double.NaN, TemperatureUnit.Celsius)));
+                OnInternalTemperatureChanged(new TemperatureEventArgs(new TemperatureValue(Double.NaN, TemperatureUnit.DegCelsius)));
                 return;
             }
 
@@ -422,7 +421,7 @@ namespace ChargePoint.Implementations
 
             // Any non-zero fault word is reported as a single internal error state. The bits of
             // the word are not split into separate faults.
-            SetInternalError(faultState[0] == 0 ? InternalChargePointErrorState.NoError : InternalChargePointErrorState.Id1656FaultLower);
+            SetInternalError(faultState[0] == 0 ? InternalChargePointErrorState.NoError : InternalChargePointErrorState.Error);
         }
 
         #endregion
@@ -534,9 +533,9 @@ namespace ChargePoint.Implementations
             var operationStatus = ChargePointMennekes_XtraPremium_ChargePointStateEvaluator.ParseChargePointStatus(state, maybePhysicalConnection.Value);
 
             // This relies on the declaration order of ChargePointStatus: everything from
-            // ChargingCompleted up to, but not including, Error counts as charging. Reordering
+            // Charging up to, but not including, Error counts as charging. Reordering
             // that enum changes this test.
-            var chargingState = operationStatus >= ChargePointStatus.ChargingCompleted && operationStatus < ChargePointStatus.Error;
+            var chargingState = operationStatus >= ChargePointStatus.Charging && operationStatus < ChargePointStatus.Error;
             // Terminated also marks the session as started, so a later Started request is refused
             // until the car disconnects or the status asks for a manual start.
             if (chargingState || maybePhysicalConnection == AmtronState.Terminated) {
@@ -561,7 +560,7 @@ namespace ChargePoint.Implementations
 
             OnInterruptionStateChanged(new InterruptionStateEventArgs(Interruption));
             OnStatusChanged(new StatusEventArgs(operationStatus));
-            OnChargingStateChanged(new OperatingStateEventArgs(chargingState ? OperatingState.Charging : OperatingState.Standby));
+            OnChargingStateChanged(new OperatingStateEventArgs(chargingState ? OperatingState.Started : OperatingState.Stopped));
 
             // The monitor is told only when the connection value changes. A null connection is
             // forwarded as the enum's default value.
@@ -628,7 +627,7 @@ namespace ChargePoint.Implementations
             // dropped when writing, so 6.9 A is sent as 6.
             if (setpoint.AsAmpere < 0 || setpoint.AsAmpere > 32 || (setpoint.AsAmpere < 6 && setpoint.AsAmpere > 0)) {
                 Logger.Error("ChargingCurrent out of range (<0 or >32 or (<6 and >0)): " + setpoint.ToAmpereString());
-                SetError(ChargePointErrors.OutOfRange, REGISTER_CHARGING_CURRENT, ModbusDirection.Writing);
+                SetError(ChargePointErrors.ValueOutOfRange, REGISTER_CHARGING_CURRENT, ModbusDirection.Writing);
                 return;
             }
 

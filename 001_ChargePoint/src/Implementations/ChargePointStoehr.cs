@@ -5,11 +5,7 @@ using System.Threading;
 using ChargePoint.Events;
 using ChargePoint.Exceptions;
 using ChargePoint.Interfaces;
-using ChargePoint.StaticHelper;
 using ErrorHandler;
-using ModbusCommunicationManager.Commands;
-using ModbusCommunicationManager.Commands.IndirectRequestCommands;
-using ModbusCommunicationManager.ModbusMasters;
 using Schedulers;
 using Timers;
 using UnitValues;
@@ -160,7 +156,7 @@ namespace ChargePoint.Implementations
 		protected override void CheckModbusConnection()
 		{
 			// The link is exclusive, runs at 2400 baud and has a 3-unit timeout.
-			modbusMaster = modbusCommManager.GetModbusRtu(new ModbusCommunicationManager.Settings.ModbusSerialSettings(forceExclusive: true, timeout: 3, baudrate: ModbusCommunicationManager.Settings.SupportedBaudrates.Baud2400));
+			modbusMaster = modbusCommManager.GetModbusRtu(new ModbusCommunicationManager.Settings.ModbusSerialSettings(forceExclusive: true, timeout: 3, baudrate: ModbusCommunicationManager.Settings.SupportedBaudrates.Baudrate2400));
 
             // A missing master is reported as an exception, so the caller treats the charge point
             // as unreachable.
@@ -315,7 +311,7 @@ namespace ChargePoint.Implementations
 			}
 
 			Logger.Error($"Can't read register {register}: {ex.Message}");
-			SetError(err.HW, register, ModbusDirection.Reading);
+			SetError(err.ChargePointCommunicationFault, register, ModbusDirection.Reading);
 		}
 
 		/// <summary>
@@ -350,7 +346,7 @@ namespace ChargePoint.Implementations
 				}
 
 				// Success
-				SetError(err.None, register, ModbusDirection.Reading);
+				SetError(err.NoChargePointError, register, ModbusDirection.Reading);
 				return readRegisterValues;
 
 				// Treat error as exception
@@ -442,13 +438,13 @@ namespace ChargePoint.Implementations
 				if (forceAnNoError == false)
 				{
 					Logger.Error($"Can't write register {register}: {ex}");
-					SetError(err.HW, register, ModbusDirection.Writing);
+					SetError(err.ChargePointCommunicationFault, register, ModbusDirection.Writing);
 				}
 				return false;
 			}
 
 			// Success
-			SetError(err.None, register, ModbusDirection.Writing);
+			SetError(err.NoChargePointError, register, ModbusDirection.Writing);
 			return true;
 		}
 
@@ -716,7 +712,7 @@ namespace ChargePoint.Implementations
 			{
                 // Not allowed -> cancel
 				Logger.Error("ChargingCurrent out of range (<6 or >32): " + setpoint.ToAmpereString());
-				SetError(err.RANGE, register, ModbusDirection.Writing);
+				SetError(err.ValueOutOfRange, register, ModbusDirection.Writing);
 				return;
 			}
 

@@ -5,7 +5,6 @@ using ChargePoint.Exceptions;
 using ChargePoint.Interfaces;
 using ErrorHandler;
 using log4net;
-using ModbusCommunicationManager.Contracts;
 using ModbusCommunicationManager.Settings;
 using Schedulers;
 using Timers;
@@ -164,7 +163,7 @@ namespace ChargePoint.Implementations
             else
             {
                 Logger.Error(string.Format("Can't read register {0}: {1}", register, ex.Message));
-                SetError(ChargePointErrors.ModbusCommunication, register, ModbusDirection.Reading);
+                SetError(ChargePointErrors.ChargePointCommunicationFault, register, ModbusDirection.Reading);
             }
         }
 
@@ -223,7 +222,7 @@ namespace ChargePoint.Implementations
                     throw new InvalidResponseLengthException(len, (uint?)responseData?.Length);
                 }
 
-                SetError(ChargePointErrors.None, register, ModbusDirection.Reading);
+                SetError(ChargePointErrors.NoChargePointError, register, ModbusDirection.Reading);
                 return responseData;
             }
             catch (Exception ex)
@@ -245,7 +244,7 @@ namespace ChargePoint.Implementations
                     throw new InvalidResponseLengthException(len, (uint?)responseData?.Length);
                 }
 
-                SetError(ChargePointErrors.None, register, ModbusDirection.Reading);
+                SetError(ChargePointErrors.NoChargePointError, register, ModbusDirection.Reading);
                 return responseData;
             }
             catch (Exception ex)
@@ -307,11 +306,11 @@ namespace ChargePoint.Implementations
             catch (Exception ex)
             {
                 Logger.Error(string.Format("Can't write register {0}: {1}", register, ex));
-                SetError(ChargePointErrors.ModbusCommunication, register, ModbusDirection.Writing);
+                SetError(ChargePointErrors.ChargePointCommunicationFault, register, ModbusDirection.Writing);
                 return false;
             }
 
-            SetError(ChargePointErrors.None, register, ModbusDirection.Writing);
+            SetError(ChargePointErrors.NoChargePointError, register, ModbusDirection.Writing);
 
             return true;
         }
@@ -380,7 +379,7 @@ namespace ChargePoint.Implementations
             OnStatusChanged(new StatusEventArgs(status));
             // Only the statuses ordered from Charging up to, but not including, Error count as
             // charging. Reordering ChargePointStatus changes this result.
-            var chargingState = (status >= ChargePointStatus.Charging && status < ChargePointStatus.Error) ? OperatingState.Charging : OperatingState.Idle;
+            var chargingState = (status >= ChargePointStatus.Charging && status < ChargePointStatus.Error) ? OperatingState.Started : OperatingState.Stopped;
             OnChargingStateChanged(new OperatingStateEventArgs(chargingState));
             var carConnectionState = ParseCarConnection(chargepointState[0]);
             if (carConnectionState != null)
@@ -397,7 +396,7 @@ namespace ChargePoint.Implementations
 
             // Any status other than Error clears the internal error.
             SetInternalError?.Invoke(status == ChargePointStatus.Error
-                ? InternalChargePointErrorState.ActiveErrorPending
+                ? InternalChargePointErrorState.Error
                 : InternalChargePointErrorState.NoError);
         }
 
@@ -407,7 +406,7 @@ namespace ChargePoint.Implementations
             {
                 // The register holds tenths of an ampere, so 160 becomes 16000 mA, which is 16 A.
                 // Anything above 350 (35 A) is reported as NaN instead of a current.
-                return new CurrentValue(regValue * 100, CurrentUnit.Milliampere);
+                return new CurrentValue(regValue * 100, CurrentUnit.MilliAmpere);
             }
             Logger.Debug($"Invalid register value: {regValue}");
             return CurrentInvalid;
@@ -509,7 +508,7 @@ namespace ChargePoint.Implementations
             CurrentValue chargingCurrentSetpoint = null;
             if (regs != null)
             {
-                var chargingCurrent = new CurrentValue(regs[0] * 100, CurrentUnit.Milliampere);
+                var chargingCurrent = new CurrentValue(regs[0] * 100, CurrentUnit.MilliAmpere);
                 /* During interruption we are not allowed to change the setpoint - as this would remove the interruption
                  * Read the charge point's setpoint and save it for when initiate the interruption
                  */
@@ -561,7 +560,7 @@ namespace ChargePoint.Implementations
             {
                 // The register is a signed value in tenths of a degree, so 0xFFEC is -20, which is
                 // -2.0 °C.
-                interpreted = new TemperatureValue((short)reg[0] / 10.0, TemperatureUnit.DegreeCelsius);
+                interpreted = new TemperatureValue((short)reg[0] / 10.0, TemperatureUnit.DegCelsius);
             }
             catch (Exception e)
             {
@@ -573,7 +572,7 @@ namespace ChargePoint.Implementations
             if (interpreted.AsDegCelsius < -200 || interpreted.AsDegCelsius > 200)
             {
                 Logger.Error($"Internal Temperature is not in specification range (x >= -55, x <= 125), got: {interpreted}");
-                OnInternalTemperatureChanged(new TemperatureEventArgs(new TemperatureValue(double.NaN, TemperatureUnit.DegreeCelsius)));
+                OnInternalTemperatureChanged(new TemperatureEventArgs(new TemperatureValue(double.NaN, TemperatureUnit.DegCelsius)));
                 return;
             }
             OnInternalTemperatureChanged(new TemperatureEventArgs(interpreted));
@@ -679,7 +678,7 @@ namespace ChargePoint.Implementations
             }
             // The register is read in tenths of an ampere, and the value is then clamped into the
             // load current limits.
-            _chargeCurrentSetpoint = new CurrentValue(maxCurrentReg[0] * 100, CurrentUnit.Milliampere);
+            _chargeCurrentSetpoint = new CurrentValue(maxCurrentReg[0] * 100, CurrentUnit.MilliAmpere);
             // Check if the current limits has to be adjusted
             if (LoadCurrentLimits.PushIntoLimits(ref _chargeCurrentSetpoint))
             {
@@ -750,7 +749,7 @@ namespace ChargePoint.Implementations
             if ((!CurrentZero.Equals(setpoint) && setpoint < CurrentSetpointRangeMin) || setpoint > CurrentSetpointRangeMax)
             {
                 Logger.Error("ChargingCurrent out of range (<" + CurrentSetpointRangeMin.ToAmpereString() + " or >" + CurrentSetpointRangeMax.ToAmpereString() + "): " + setpoint.ToAmpereString());
-                SetError(ChargePointErrors.ParameterRangeOrType, MODBUS_HOLDING_REGISTER_CURRENTMAX, ModbusDirection.Writing);
+                SetError(ChargePointErrors.ValueOutOfRange, MODBUS_HOLDING_REGISTER_CURRENTMAX, ModbusDirection.Writing);
                 return;
             }
             lock (_currentSetpointLock)

@@ -5,10 +5,8 @@ using System.Linq;
 using ChargePoint.Exceptions;
 using ChargePoint.Implementations.ChargePointAlfen;
 using ChargePoint.Interfaces;
-using Dorroto.DataList;
 using Modbus.Device;
 using ModbusCommunicationManager;
-using Modbus;
 
 namespace ChargePoint.Implementations
 {
@@ -335,7 +333,7 @@ namespace ChargePoint.Implementations
             // cannot be reached.
 
             foreach (KeyValuePair<uint, Action<ErrorHandler.ChargePointErrors, ushort>> keyValuePair in _setErrorsByClientIds)
-                keyValuePair.Value(ErrorHandler.ChargePointErrors.ControlUnitNotReachableError, ErrorIdNotReachable);
+                keyValuePair.Value(ErrorHandler.ChargePointErrors.ChargePointErrorNotReachable, ErrorIdNotReachable);
         }
 
         public void UnsetNotReachableError()
@@ -344,7 +342,7 @@ namespace ChargePoint.Implementations
             // can be reached.
 
             foreach (KeyValuePair<uint, Action<ErrorHandler.ChargePointErrors, ushort>> keyValuePair in _setErrorsByClientIds)
-                keyValuePair.Value(ErrorHandler.ChargePointErrors.None, ErrorIdNotReachable);
+                keyValuePair.Value(ErrorHandler.ChargePointErrors.NoChargePointError, ErrorIdNotReachable);
         }
 
         /// <summary>
@@ -356,7 +354,7 @@ namespace ChargePoint.Implementations
             // is different than expected.
 
             foreach (KeyValuePair<uint, Action<ErrorHandler.ChargePointErrors, ushort>> keyValuePair in _setErrorsByClientIds)
-                keyValuePair.Value(ErrorHandler.ChargePointErrors.WrongError, ErrorIdWrongCharger);
+                keyValuePair.Value(ErrorHandler.ChargePointErrors.ChargePointErrorWrong, ErrorIdWrongCharger);
         }
 
         public void UnsetWrongChargerError()
@@ -365,7 +363,7 @@ namespace ChargePoint.Implementations
             // is different than expected.
 
             foreach (KeyValuePair<uint, Action<ErrorHandler.ChargePointErrors, ushort>> keyValuePair in _setErrorsByClientIds)
-                keyValuePair.Value(ErrorHandler.ChargePointErrors.None, ErrorIdWrongCharger);
+                keyValuePair.Value(ErrorHandler.ChargePointErrors.NoChargePointError, ErrorIdWrongCharger);
         }
 
         public void SetConnected(bool isConnected)
@@ -443,9 +441,9 @@ namespace ChargePoint.Implementations
                     // A null or short reply is thrown as an invalid length and reaches the
                     // caller's exception callback, e.g. 2 registers asked and 1 returned.
                     if (result?.Length != len)
-                        throw new ChargePoint.Exceptions.InvalidResponseLengthException((uint)len, (uint?)result?.Length);
+                        throw new InvalidResponseLengthException((uint)len, (uint?)result?.Length);
                     // A successful read clears any earlier error for this client and register.
-                    SetClientChargerError(clientAddress, ErrorHandler.ChargePointErrors.None, register);
+                    SetClientChargerError(clientAddress, ErrorHandler.ChargePointErrors.NoChargePointError, register);
                     return result;
                 }
                 else
@@ -491,7 +489,7 @@ namespace ChargePoint.Implementations
                 }
 
                 // A successful write clears any earlier error for this client and register.
-                SetClientChargerError(clientAddress, ErrorHandler.ChargePointErrors.None, register);
+                SetClientChargerError(clientAddress, ErrorHandler.ChargePointErrors.NoChargePointError, register);
                 return true;
             }
             else

@@ -7,7 +7,6 @@ using UnitValues;
 using ChargePoint.Interfaces;
 using ChargePoint.Exceptions;
 using ChargePoint.Events;
-using Modbus.Data;
 using System.Collections.Generic;
 using ErrorHandler;
 
@@ -61,8 +60,8 @@ namespace ChargePoint.Implementations.ChargePointAlfen
         }
         
         /// <summary>
-        /// Setting this also moves the completed-monitoring to slow sampling while interrupted and
-        /// back to active otherwise.
+        /// Setting this also makes the completed-monitoring inactive while interrupted and active
+        /// otherwise.
         /// </summary>
         private InterruptionState Interruption
         {
@@ -72,7 +71,7 @@ namespace ChargePoint.Implementations.ChargePointAlfen
                 _interruptionState = value;
                 if (_chargingCompletedMonitoring is null) return;
                 var monitoringState = _interruptionState == InterruptionState.Interrupted
-                        ? MonitoringOperatingState.ActiveSlowSampling
+                        ? MonitoringOperatingState.Inactive
                         : MonitoringOperatingState.Active;
                 _chargingCompletedMonitoring.SetMonitoringState(monitoringState);
             }
@@ -134,7 +133,7 @@ namespace ChargePoint.Implementations.ChargePointAlfen
             if ((setpoint.AsAmpere < 0) || (setpoint.AsAmpere > chargingCurrentLimitAmpere))
             {
                 _logger.Error("ChargingCurrent out of range (<0 or >"+chargingCurrentLimitAmpere+"): " + setpoint.ToAmpereString());
-                _multiChargePointRegisterProvider.HandleClientChargerError((byte)ClientId, ChargePointErrors.AlfenCurrentSetpointOutOfRange, errorRegister);
+                _multiChargePointRegisterProvider.HandleClientChargerError((byte)ClientId, ChargePointErrors.ValueOutOfRange, errorRegister);
                 return;
             }
             lock (_lastChargingCurrentLock)
@@ -166,7 +165,7 @@ namespace ChargePoint.Implementations.ChargePointAlfen
             if (bytes.Length != 4)
             {
                 _logger.Error($"ChargingCurrent out of expected size of 4: {bytes.Length}");
-                _multiChargePointRegisterProvider.HandleClientChargerError((byte)ClientId, ChargePointErrors.AlfenCurrentSetpointOutOfRange, errorRegister);
+                _multiChargePointRegisterProvider.HandleClientChargerError((byte)ClientId, ChargePointErrors.ValueOutOfRange, errorRegister);
                 return false;
             }
             lock (_lastChargingCurrentLock)
@@ -443,7 +442,7 @@ namespace ChargePoint.Implementations.ChargePointAlfen
             // Relies on the enum order: values from Charging up to, but not including, Interrupted
             // count as actively charging.
             var chargingState = status >= ChargePointStatus.Charging && status < ChargePointStatus.Interrupted;
-            OnChargingStateChanged(new OperatingStateEventArgs(chargingState ? OperatingState.Active : OperatingState.Idle));
+            OnChargingStateChanged(new OperatingStateEventArgs(chargingState ? OperatingState.Started : OperatingState.Stopped));
 
             // Only a change is forwarded to the monitoring; a null connection is forwarded as the
             // enum default.
@@ -453,7 +452,7 @@ namespace ChargePoint.Implementations.ChargePointAlfen
                 ForwardCarConnectionToChargingCompletedMonitoring(carConnection.GetValueOrDefault());
             }
 
-            _multiChargePointRegisterProvider.HandleClientChargerInternalError((byte)ClientId, status== ChargePointStatus.Error?InternalChargePointErrorState.Active:InternalChargePointErrorState.Inactive);
+            _multiChargePointRegisterProvider.HandleClientChargerInternalError((byte)ClientId, status== ChargePointStatus.Error?InternalChargePointErrorState.Error:InternalChargePointErrorState.NoError);
         }
 
         private void ReadCurrentRegisters()
@@ -514,7 +513,7 @@ namespace ChargePoint.Implementations.ChargePointAlfen
             {
                 return;
             }
-            var energySum = new EnergyValue(Helper.FromRegistryValueToDouble(energySumRegisters), EnergyUnit.Watthour);
+            var energySum = new EnergyValue(Helper.FromRegistryValueToDouble(energySumRegisters), EnergyUnit.WattHour);
             OnChargingEnergySumChanged(new ChargingEnergyEventArgs(energySum));
         }
 

@@ -184,7 +184,7 @@ namespace ChargePoint.Implementations.ChargePointAlfen
                 return;
             }
             // The helper's result may be NaN; the adapter skips NaN when checking warning limits.
-            var result = new TemperatureValue(Helper.FromRegistryValueToFloat(internalTemperatureHoldingValues), TemperatureUnit.Celsius);
+            var result = new TemperatureValue(Helper.FromRegistryValueToFloat(internalTemperatureHoldingValues), TemperatureUnit.DegCelsius);
 
             OnInternalTemperatureChanged(new TemperatureEventArgs(result));
         }

@@ -1,0 +1,11 @@
+namespace ChargePoint
+{
+    /// <summary>
+    /// Result of the charging completed monitoring.
+    /// </summary>
+    public enum ChargingCompletedState
+    {
+        ChargingActive,
+        ChargingCompleted
+    }
+}
