@@ -24,8 +24,8 @@ namespace DLM
         /// active slots counts as unchanged and triggers no calculation.
         /// </summary>
         private ActiveChargePoints _lastContributingChargePoints;
-        private CurrentValue _currentSum = new CurrentValue(0.0, CurrentUnit.Amere);
-        private CurrentValue _lastWorstPhase = new CurrentValue(0, CurrentUnit.Amere);
+        private CurrentValue _currentSum = new CurrentValue(0.0, CurrentUnit.Ampere);
+        private CurrentValue _lastWorstPhase = new CurrentValue(0, CurrentUnit.Ampere);
         /// <summary>
         /// Null until the first calculation, so the first Calculate call always notifies.
         /// </summary>

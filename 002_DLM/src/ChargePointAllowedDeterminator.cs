@@ -30,7 +30,7 @@ namespace DLM
         private bool _isInterrupted;
         private bool _isReadingValid;
         private bool _isChargingCompleted;
-        private ChargePointStatus _cpStatus = ChargePointStatus.ChargingStatusNotAttached;
+        private ChargePointStatus _cpStatus = ChargePointStatus.Available;
 
         public ChargePointAllowedDeterminator()
         {
@@ -38,7 +38,7 @@ namespace DLM
             _evuInterruptionState = false;
             _hasChargePointError = false;
             _isInterrupted = false;
-            _cpStatus = ChargePointStatus.ChargingStatusNotAttached;
+            _cpStatus = ChargePointStatus.Available;
             // A reading counts as valid until reported otherwise. Every other blocking condition
             // starts false.
             _isReadingValid = true;
@@ -69,11 +69,11 @@ namespace DLM
             _slot = slot;
 
             _evuInterruptionState = evuInterruptionState;
-            _hasChargePointError = (chargePointErrorState == InternalChargePointErrorState.EnumInternalChargePointErrorStateActive);
+            _hasChargePointError = (chargePointErrorState == InternalChargePointErrorState.Error);
             _isInterrupted = isInterrupted;
             _cpStatus = cpStatus;
             _isReadingValid = readingState == CurrentReadingState.Valid;
-            _isChargingCompleted = completedState == ChargingCompletedState.Enable;
+            _isChargingCompleted = completedState == ChargingCompletedState.ChargingCompleted;
         }
 
         public void Configure(uint slot)
@@ -105,7 +105,7 @@ namespace DLM
         {
             lock (_accessLock)
             {
-                var hasError = chargePointErrorState == InternalChargePointErrorState.EnumInternalChargePointErrorStateActive;
+                var hasError = chargePointErrorState == InternalChargePointErrorState.Error;
                 if (_hasChargePointError == hasError)
                 {
                     return;
@@ -121,7 +121,7 @@ namespace DLM
         {
             lock (_accessLock)
             {
-                var isInterrupted = state == InterruptionState.EnumInterrupted;
+                var isInterrupted = state == InterruptionState.Interrupted;
                 if (_isInterrupted == isInterrupted)
                 {
                     return;
@@ -169,7 +169,7 @@ namespace DLM
         {
             lock (_accessLock)
             {
-                var completed = chargingCompletedState == ChargingCompletedState.Enable;
+                var completed = chargingCompletedState == ChargingCompletedState.ChargingCompleted;
                 if (_isChargingCompleted == completed)
                 {
                     return;

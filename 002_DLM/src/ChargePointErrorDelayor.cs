@@ -66,7 +66,7 @@ namespace DLM
             _logger.Debug(string.Format("Received error state -> {0:G}", errorActive));
             // Repeated active reports do not restart the timer, so the delay runs from the first
             // one.
-            if (errorActive == InternalChargePointErrorState.EnumInternalChargePointErrorStateActive)
+            if (errorActive == InternalChargePointErrorState.Error)
             {
                 if ( ! _timerIsActive)
                 {
@@ -89,7 +89,7 @@ namespace DLM
                 }
                 // Clearing the error stops any pending timer before reporting, so an error shorter
                 // than the delay is never reported.
-                Evaluate(new DelayedErrorStateEventArgs(InternalChargePointErrorState.EnumInternalChargePointErrorStateInactive));
+                Evaluate(new DelayedErrorStateEventArgs(InternalChargePointErrorState.NoError));
             }
         }
 
@@ -104,7 +104,7 @@ namespace DLM
 
         void ErrorActiveTimerElapsed(object sender, ElapsedEventArgs args)
         {
-            Evaluate(new DelayedErrorStateEventArgs(InternalChargePointErrorState.EnumInternalChargePointErrorStateActive));
+            Evaluate(new DelayedErrorStateEventArgs(InternalChargePointErrorState.Error));
         }
 
         void Evaluate(DelayedErrorStateEventArgs delayedErrorStateEventArgs)

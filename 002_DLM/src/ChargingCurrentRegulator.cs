@@ -140,11 +140,11 @@ namespace DLM
                 }
                 switch (errorState)
                 {
-                    case InternalChargePointErrorState.EnumInternalChargePointErrorStateInactive:
+                    case InternalChargePointErrorState.NoError:
                         _logger.Debug("Ramp regulation active. Continue ramp.");
                         _regulationTimer.Start();
                         return;
-                    case InternalChargePointErrorState.EnumInternalChargePointErrorStateActive:
+                    case InternalChargePointErrorState.Error:
                         _logger.Debug("Ramp regulation active. Pause ramp.");
                         _regulationTimer.Stop();
                         return;

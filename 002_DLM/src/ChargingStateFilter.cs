@@ -13,21 +13,21 @@ namespace DLM
         {
             switch (state)
             {
-                case ChargePointStatus.ChargingStatusNotAttached:
-                case ChargePointStatus.ChargingStatusNoShuko:
-                case ChargePointStatus.ChargingStatusDP_Low:
-                case ChargePointStatus.ChargingStatusDP_High:
-                case ChargePointStatus.ChargingStatusReqOK:
-                case ChargePointStatus.ChargingStatusDiodeError:
-                case ChargePointStatus.ChargingStatusStatusError:
-                case ChargePointStatus.ChargingStatusError:
-                case ChargePointStatus.ChargingStatusCharging:
-                    // The Charging status also returns false, so only the three DP states listed
-                    // next count as requesting.
+                case ChargePointStatus.Available:
+                case ChargePointStatus.NotAvailable:
+                case ChargePointStatus.Illegal:
+                case ChargePointStatus.ManualStartupRequired:
+                case ChargePointStatus.Interrupted:
+                case ChargePointStatus.Startup:
+                case ChargePointStatus.Terminated:
+                case ChargePointStatus.Error:
+                    // Only a plugged-in car and the charging states listed next count as
+                    // requesting.
                     return false;
-                case ChargePointStatus.ChargingStatusDP_Strike:
-                case ChargePointStatus.ChargingStatusDP_Sensor:
-                case ChargePointStatus.ChargingStatusDP_Lock:
+                case ChargePointStatus.PluggedIn:
+                case ChargePointStatus.Charging:
+                case ChargePointStatus.ChargingAndVentilation:
+                case ChargePointStatus.ChargingWithReducedCurrent:
                     return true;
                 default:
                     // A status not listed here throws instead of being treated as not ready.

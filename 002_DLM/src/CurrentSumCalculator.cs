@@ -95,7 +95,7 @@ namespace DLM
 
                 // A report of no error is ignored, so the slot keeps its stored value until the
                 // next reading replaces it.
-                if (errorState == InternalChargePointErrorState.Nothing)
+                if (errorState == InternalChargePointErrorState.NoError)
                 {
                     return;
                 }
@@ -167,13 +167,13 @@ namespace DLM
                 // slot 3 at 5 A with no state gives 11 A.
                 curCurrentSum = _currentValues
                     .Where(value => !_chargingCompletedStates.ContainsKey(value.Key) 
-                    || _chargingCompletedStates[value.Key] != ChargingCompletedState.Completed)
+                    || _chargingCompletedStates[value.Key] != ChargingCompletedState.ChargingCompleted)
                                                    .Aggregate(curCurrentSum, (current, value) => current + value.Value);
                 Logger.Debug($"New charge point current sum: {curCurrentSum}");
 
                 // Only slots explicitly reported as Charging are contributors, so a slot may add
                 // current to the sum without being listed as active.
-                foreach (var entry in _chargingCompletedStates.Where(entry => entry.Value == ChargingCompletedState.Charging))
+                foreach (var entry in _chargingCompletedStates.Where(entry => entry.Value == ChargingCompletedState.ChargingActive))
                 {
                     curActiveChargePoints.SetSlotToActive(entry.Key);
                 }

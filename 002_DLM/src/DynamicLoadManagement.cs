@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using ChargePoint;
 using ChargePoint.Events;
 using DLM.Events;
-using DLM.Helpers;
 using DLM.Interfaces;
 using log4net;
 using UnitValues;
@@ -187,9 +186,9 @@ namespace DLM
         {
             foreach (KeyValuePair<uint, IChargePointAllowedDeterminator> cpItem in _chargePointAllowedDeterminators)
             {
-                // Only NoComFailureOnPowerOutage counts as a grid interruption. Every other state
+                // Only Interrupted counts as a grid interruption. Every other state
                 // clears it for all slots.
-                bool hasInterruption = state == InterruptionState.NoComFailureOnPowerOutage;
+                bool hasInterruption = state == InterruptionState.Interrupted;
                 cpItem.Value.EvuInterruptionStateChanged(hasInterruption);
             }
         }

@@ -113,7 +113,7 @@ namespace DLM
                     _lastInterruptionState = newState;
                     args = new ChargingInterruptionStateEventArgs(newState ?
                         ChargePoint.InterruptionState.Interrupted
-                        : ChargePoint.InterruptionState.NotInterrupted);
+                        : ChargePoint.InterruptionState.Continued);
                 }
             }
             if (args != null)

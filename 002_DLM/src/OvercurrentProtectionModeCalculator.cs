@@ -17,7 +17,7 @@ namespace DLM
     public class OvercurrentProtectionModeCalculator : IOvercurrentProtectionModeCalculator
     {
         private static readonly ILog Logger = LogManager.GetLogger(typeof(OvercurrentProtectionModeCalculator).FullName);
-        private static readonly CurrentValue ZeroCurrent = new CurrentValue(0.0, CurrentUnit.Amere); // 0 A
+        private static readonly CurrentValue ZeroCurrent = new CurrentValue(0.0, CurrentUnit.Ampere); // 0 A
         private readonly Dictionary<uint, CurrentValue> _slotToMinValues;
         private readonly IOvercurrentProtectionModeConditionEvaluator _evaluator;
         private readonly Dictionary<uint, CurrentValue> _slotToCurrentSetpoints = new Dictionary<uint, CurrentValue>();
@@ -103,7 +103,7 @@ namespace DLM
             lock (_accessLock)
             {
                 // The aggregate starts at true, so with no slots the result is Off.
-                newMode = _slotToIdleOrNotAllowed.Aggregate(true, (current, pair) => current && pair.Value) ? OvercurrentProtectionMode.Off : OvercurrentProtectionMode.On;
+                newMode = _slotToIdleOrNotAllowed.Aggregate(true, (current, pair) => current && pair.Value) ? OvercurrentProtectionMode.Threshold1A : OvercurrentProtectionMode.Threshold10A;
                 // _currentMode starts null, so the first evaluation always raises an event.
                 if (newMode.Equals(_currentMode))
                 {
