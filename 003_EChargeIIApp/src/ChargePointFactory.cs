@@ -378,13 +378,13 @@ namespace EChargeIIApp
 				case ChargePointType.mennekesAmtronXtra:
 					// The lower limit is one degree below the configured warning. For example, a
 					// warning of 60 °C gives limits 59 and 60.
-					var warningXtra = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.Celsius);
+					var warningXtra = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegCelsius);
 					return new ChargePointMennekes_XtraPremium(slot, etsCp.ChargePointIpConfig, etsCp.ModbusClientId,
 						new CurrentLimits(new CurrentValue(Convert.ToDouble(etsCp.LoadCurrentMinAmpere), CurrentUnit.Ampere), new CurrentValue(Convert.ToDouble(etsCp.LoadCurrentMaxAmpere), CurrentUnit.Ampere)),
 						new TemperatureWarningLimits(warningXtra - 1, warningXtra), errorCallbackFuncs, chargingCompletedMonitoring);
 
 				case ChargePointType.mennekesAmtronPremium:
-					var warningPremium = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.Celsius);
+					var warningPremium = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegCelsius);
 					return new ChargePointMennekes_XtraPremium(slot, etsCp.ChargePointIpConfig, etsCp.ModbusClientId,
 						new CurrentLimits(new CurrentValue(Convert.ToDouble(etsCp.LoadCurrentMinAmpere), CurrentUnit.Ampere), new CurrentValue(Convert.ToDouble(etsCp.LoadCurrentMaxAmpere), CurrentUnit.Ampere)),
 						new TemperatureWarningLimits(warningPremium - 1, warningPremium), errorCallbackFuncs, chargingCompletedMonitoring);
@@ -417,14 +417,14 @@ namespace EChargeIIApp
 						errorCallbackFuncs);
 
 				case ChargePointType.vallanexEnergyControl:
-					var temperatureWarning = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.Celsius);
+					var temperatureWarning = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegCelsius);
 					return new ChargePointVallanexEnergyControl(slot, etsCp.ModbusClientId,
 						new CurrentLimits(new CurrentValue(Convert.ToDouble(etsCp.LoadCurrentMinAmpere), CurrentUnit.Ampere), new CurrentValue(Convert.ToDouble(etsCp.LoadCurrentMaxAmpere), CurrentUnit.Ampere)),
 						new TemperatureWarningLimits(temperatureWarning - 1, temperatureWarning), errorCallbackFuncs, chargingCompletedMonitoring);
 
 				case ChargePointType.alfenEveSingleSLine:
 				case ChargePointType.alfenEveSingleProLline:
-					var tempEveWarning = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.Celsius);
+					var tempEveWarning = new TemperatureValue(Convert.ToDouble(etsCp.TemperatureWarning), TemperatureUnit.DegCelsius);
 					// Alfen slots share one multi-charge-point per IPConfig, and each slot is
 					// added to it as its own instance.
 					return GetMultiPointInstance(etsCp.ChargePointIpConfig, ip => new MultiChargePointAlfen(ip))

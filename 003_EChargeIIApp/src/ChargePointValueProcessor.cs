@@ -51,7 +51,7 @@ namespace EChargeIIApp
                     return val =>
                     {
                         ((IChargePoint) cp).SwitchOperationState((bool) val
-                            ? OperatingState.Running : OperatingState.Stopped);
+                            ? OperatingState.Started : OperatingState.Stopped);
                     };
                 }
 
@@ -62,7 +62,7 @@ namespace EChargeIIApp
                     return val =>
                     {
                         ((IGridInterruptableChargePoint) cp).SwitchInterruptionState((bool) val
-                            ? InterruptionState.NotInterrupted : InterruptionState.Interrupted);
+                            ? InterruptionState.Continued : InterruptionState.Interrupted);
                     };
                 }
 
@@ -139,15 +139,15 @@ namespace EChargeIIApp
         /// Zero setpoint compared against in the clamping step; it is exempt from the minimum
         /// limit.
         /// </summary>
-        static readonly CurrentValue CurrentZero = new CurrentValue(0, UnitValues.CurrentUnit.A);
+        static readonly CurrentValue CurrentZero = new CurrentValue(0, UnitValues.CurrentUnit.Ampere);
 
         private string GetUnitString(UnitValues.CurrentUnit unit)
         {
             switch (unit)
             {
-                case UnitValues.CurrentUnit.A:
+                case UnitValues.CurrentUnit.Ampere:
                     return "'A'";
-                case UnitValues.CurrentUnit.mA:
+                case UnitValues.CurrentUnit.MilliAmpere:
                     return "'mA'";
                 default:
                     throw new ArgumentOutOfRangeException("unit", unit, null);

@@ -131,11 +131,11 @@ namespace EChargeIIApp
          switch (etsCurrentDptCode)
          {
          case ETSConfiguration.EtsConfiguration.CommonCurrentDptCode.Uint16:
-            return CurrentUnit.Milliampere;
+            return CurrentUnit.MilliAmpere;
          case 0:
             return CurrentUnit.Ampere;
          case 2:
-            return CurrentUnit.Milliampere;
+            return CurrentUnit.MilliAmpere;
          default:
             throw new ArgumentOutOfRangeException(nameof(etsCurrentDptCode), etsCurrentDptCode, null);
          }
@@ -162,12 +162,12 @@ namespace EChargeIIApp
       {
          // This writes straight through the connector and is used only until SetupErrorEventing
          // swaps it out.
-         _appConnector.WriteValue((uint)CoGateway.CoStatusErrorMessageCode, args.Value);
+         _appConnector.WriteValue((uint)CoGateway.CoStatusGatewayLastErrorMessage, args.Value);
       }
 
       private void EarlyActiveErrorEventing(object sender, ErrorCurrentlyActiveEventArgs args)
       {
-         _appConnector.WriteValue((uint)CoGateway.CoStatusErrorActive, args.IsActive);
+         _appConnector.WriteValue((uint)CoGateway.CoStatusGatewayErrorActive, args.IsActive);
       }
 
       public void Run()
@@ -192,7 +192,7 @@ namespace EChargeIIApp
          // management.
          if (_disabledCommunication)
          {
-            for (uint relCpco = 1; relCpco <= 5u; relCpco++)
+            for (uint relCpco = 0; relCpco < 5u; relCpco++)
             {
                _chargePointFactory.ChargePointEntryCollection[relCpco] = null;
             }
@@ -300,8 +300,8 @@ namespace EChargeIIApp
                _receivingQueue.Add(reqCounter, coId, value);
                return;
             case CoGateway.CoStatusDistributionSystemOperatorInterruption:
-            case CoGateway.CoStatusErrorActive:
-            case CoGateway.CoStatusErrorMessageCode:
+            case CoGateway.CoStatusGatewayErrorActive:
+            case CoGateway.CoStatusGatewayLastErrorMessage:
                Logger.Debug($"OnValueReceived ignore gateway co {coId} with value {value}.");
                return;
             }
@@ -406,17 +406,17 @@ namespace EChargeIIApp
                                                                  ? SendOnValueChanged.Disabled
                                                                  : SendOnValueChanged.Enabled;
 
-         _knxValueSender?.SetupValue((uint) CoGateway.CoStatusErrorActive, new BoolValue(null, new ValueSettings(sendOnChangeError, _timers.FaultTimer)));
+         _knxValueSender?.SetupValue((uint) CoGateway.CoStatusGatewayErrorActive, new BoolValue(null, new ValueSettings(sendOnChangeError, _timers.FaultTimer)));
          // The early handlers wrote straight through the connector before the value sender was set
          // up. They are swapped for sender-based handlers here, with the new one added before the
          // old one is removed, so no change is lost in between.
          _errorHandlers.Gateway.ErrorCurrentlyActiveChanged += 
-            (_, args) => _knxValueSender?.SetValue((uint)CoGateway.CoStatusErrorActive, args.IsActive);
+            (_, args) => _knxValueSender?.SetValue((uint)CoGateway.CoStatusGatewayErrorActive, args.IsActive);
          _errorHandlers.Gateway.ErrorCurrentlyActiveChanged -= EarlyActiveErrorEventing;
 
-         _knxValueSender?.SetupValue((uint) CoGateway.CoStatusErrorMessageCode, new StringValue(null, new ValueSettings(sendOnChangeError, _timers.FaultTimer)));
+         _knxValueSender?.SetupValue((uint) CoGateway.CoStatusGatewayLastErrorMessage, new StringValue(null, new ValueSettings(sendOnChangeError, _timers.FaultTimer)));
          _errorHandlers.Gateway.LastErrorChanged += 
-            (_, args) => _knxValueSender?.SetValue((uint)CoGateway.CoStatusErrorMessageCode, args.Value.ToString());
+            (_, args) => _knxValueSender?.SetValue((uint)CoGateway.CoStatusGatewayLastErrorMessage, args.Value.ToString());
          _errorHandlers.Gateway.LastErrorChanged -= EarlyLastErrorEventing;
 
          // Only the configured number of charge points is wired. The error handler array has 5
@@ -542,7 +542,7 @@ namespace EChargeIIApp
 
       private void ForwardOvercurrentStateToErrorHandler(object sender, OvercurrentEventArgs args)
       {
-         if (args.Value == OvercurrentState.Overcurrent)
+         if (args.Value == OvercurrentState.Active)
          {
             _errorHandlers.Gateway.SetOvercurrent();
          }
@@ -704,8 +704,8 @@ namespace EChargeIIApp
       {
          SmartMeterPhases phases = _etsConfiguration.EtsDlm.ConnectionPhase ==
                                    ETSConfiguration.EtsConfiguration.DlmConnectionPhase.Dlm1Phase
-                                      ? SmartMeterPhases.SinglePhase
-                                      : SmartMeterPhases.ThreePhases;
+                                      ? SmartMeterPhases.One
+                                      : SmartMeterPhases.Three;
 
          // The load reserve is a percentage of the fuse rating. For example, a 35 A fuse with a 10
          // % reserve gives 35 * 10 / 100 = 3.5 A.
@@ -820,8 +820,8 @@ namespace EChargeIIApp
                // nothing for now
                break;
 
-            case CoGateway.CoStatusErrorActive: // bool @ 8
-            case CoGateway.CoStatusErrorMessageCode: // string @ 9
+            case CoGateway.CoStatusGatewayErrorActive: // bool @ 8
+            case CoGateway.CoStatusGatewayLastErrorMessage: // string @ 9
                // we need to handle them explicitly due to the different data types
                break;
 
@@ -878,7 +878,7 @@ namespace EChargeIIApp
                   {
                      _chargePointFactory.ChargePointEntryCollection[index].Value.ChargePoint.ChargingCompletedStateChanged +=
                         (_, args) =>
-                           _knxValueSender?.SetValue(absCo, args.Value == ChargingCompletedState.NotCompleted);
+                           _knxValueSender?.SetValue(absCo, args.Value == ChargingCompletedState.ChargingActive);
                                //value send is inverted to bool
                      _knxValueSender?.SetupValue(absCo, new BoolValue(null, new ValueSettings(SendOnValueChanged.Enabled)), new ValueLogSettings(ValueLogType.ChangedOnly, $"{co:G}"));
                   }
@@ -900,7 +900,7 @@ namespace EChargeIIApp
 
                      _chargePointFactory.ChargePointEntryCollection[index].Value.ChargePoint.TemperatureWarningChanged +=
                         (_, args) =>
-                           _knxValueSenderCoDependent?.SetValue(absCo, args.Value == TemperatureWarning.Hot);
+                           _knxValueSenderCoDependent?.SetValue(absCo, args.Value == TemperatureWarning.On);
                      _knxValueSender?.SetupValue(absCo, new BoolValue(null, new ValueSettings(SendOnValueChanged.Enabled)), new ValueLogSettings(ValueLogType.ChangedOnly, $"{co:G}"), NotifyDependentCaller.Enabled);
                   }
                   break;
@@ -997,11 +997,11 @@ namespace EChargeIIApp
                      {
                         // The send-on-change threshold is converted from milliamperes into the bus
                         // unit, so it is compared in the same unit as the sent values.
-                        _knxValueSender?.SetupValue(absCo, new UShortValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (ushort)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.Milliampere))));
+                        _knxValueSender?.SetupValue(absCo, new UShortValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (ushort)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.MilliAmpere))));
                      }
                      else
                      {
-                        _knxValueSender?.SetupValue(absCo, new DoubleValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (double)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.Milliampere))));
+                        _knxValueSender?.SetupValue(absCo, new DoubleValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (double)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.MilliAmpere))));
                      }
                      EnableCyclicTimer(_timers.CurrentPowerTimer);
                   }
@@ -1014,11 +1014,11 @@ namespace EChargeIIApp
                      if (_etsConfiguration.EtsCommon.CurrentDptCode ==
                          ETSConfiguration.EtsConfiguration.CommonCurrentDptCode.Uint16)
                      {
-                        _knxValueSender?.SetupValue(absCo, new UShortValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (ushort)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.Milliampere))));
+                        _knxValueSender?.SetupValue(absCo, new UShortValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (ushort)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.MilliAmpere))));
                      }
                      else
                      {
-                        _knxValueSender?.SetupValue(absCo, new DoubleValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (double)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.Milliampere))));
+                        _knxValueSender?.SetupValue(absCo, new DoubleValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (double)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.MilliAmpere))));
                      }
                      EnableCyclicTimer(_timers.CurrentPowerTimer);
                   }
@@ -1031,11 +1031,11 @@ namespace EChargeIIApp
                      if (_etsConfiguration.EtsCommon.CurrentDptCode ==
                          ETSConfiguration.EtsConfiguration.CommonCurrentDptCode.Uint16)
                      {
-                        _knxValueSender?.SetupValue(absCo, new UShortValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (ushort)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.Milliampere))));
+                        _knxValueSender?.SetupValue(absCo, new UShortValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (ushort)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.MilliAmpere))));
                      }
                      else
                      {
-                        _knxValueSender?.SetupValue(absCo, new DoubleValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (double)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.Milliampere))));
+                        _knxValueSender?.SetupValue(absCo, new DoubleValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (double)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.MilliAmpere))));
                      }
                      EnableCyclicTimer(_timers.CurrentPowerTimer);
                   }
@@ -1048,11 +1048,11 @@ namespace EChargeIIApp
                      if (_etsConfiguration.EtsCommon.CurrentDptCode ==
                          ETSConfiguration.EtsConfiguration.CommonCurrentDptCode.Uint16)
                      {
-                        _knxValueSender?.SetupValue(absCo, new UShortValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (ushort)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.Milliampere))));
+                        _knxValueSender?.SetupValue(absCo, new UShortValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (ushort)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.MilliAmpere))));
                      }
                      else
                      {
-                        _knxValueSender?.SetupValue(absCo, new DoubleValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (double)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.Milliampere))));
+                        _knxValueSender?.SetupValue(absCo, new DoubleValue(null, new ValueSettings(sendOnChangeCurrentEnergyPower, _timers.CurrentPowerTimer), (double)_currentToKnxConverter.ToKnxValue(new CurrentValue(_etsConfiguration.EtsCommon.Thresholds.CurrentMilliAmpere, CurrentUnit.MilliAmpere))));
                      }
                      EnableCyclicTimer(_timers.CurrentPowerTimer);
                   }
@@ -1310,7 +1310,7 @@ namespace EChargeIIApp
       private static InterruptionState GetInterruptionStateFromKnxValue(object value)
       {
          // True means the interruption is resolved, and false means it is requested.
-         return (bool)value ? InterruptionState.InterruptionResolved : InterruptionState.InterruptionRequested;
+         return (bool)value ? InterruptionState.Continued : InterruptionState.Interrupted;
       }
 
       /// <summary>
@@ -1365,8 +1365,8 @@ namespace EChargeIIApp
             return true;
          }
          case CoGateway.CoStatusDistributionSystemOperatorInterruption:
-         case CoGateway.CoStatusErrorActive:
-         case CoGateway.CoStatusErrorMessageCode:
+         case CoGateway.CoStatusGatewayErrorActive:
+         case CoGateway.CoStatusGatewayLastErrorMessage:
             // do nothing as this is a read-only object
             return true;
          }

@@ -40,15 +40,15 @@ namespace EChargeIIApp.Converters
             {
                 case EtsConfiguration.DlmCurrentDptCode.Dpt7_012:
                     Logger.Info("DPT 7.012 detected: interpret as 'mA'");
-                    return (CurrentUnit)CurrentUnit.mA;
+                    return (CurrentUnit)CurrentUnit.MilliAmpere;
 
                 case EtsConfiguration.DlmCurrentDptCode.Dpt9_021:
                     Logger.Info("DPT 9.021 detected: interpret as 'mA'");
-                    return (CurrentUnit)CurrentUnit.mA;
+                    return (CurrentUnit)CurrentUnit.MilliAmpere;
 
                 case EtsConfiguration.DlmCurrentDptCode.Dpt14_019:
                     Logger.Info("DPT 14.019 detected: interpret as 'A'");
-                    return (CurrentUnit)CurrentUnit.A;
+                    return (CurrentUnit)CurrentUnit.Ampere;
 
                 default:
                     throw new System.ArgumentOutOfRangeException("etsDlmMeterTypeDptCode", etsDlmMeterTypeDptCode, null);
@@ -64,11 +64,11 @@ namespace EChargeIIApp.Converters
             {
                 case EtsConfiguration.DlmPowerDptCode.Dpt9_024:
                     Logger.Info("DPT 9.024 detected: interpret as 'kW'");
-                    return PowerUnit.kW;
+                    return PowerUnit.KiloWatt;
 
                 case EtsConfiguration.DlmPowerDptCode.Dpt14_056:
                     Logger.Info("DPT 14.056 detected: interpret as 'W'");
-                    return PowerUnit.W;
+                    return PowerUnit.Watt;
 
                 default:
                     throw new System.ArgumentOutOfRangeException("etsDlmMeterTypeDptCode", etsDlmMeterTypeDptCode, null);

@@ -60,6 +60,17 @@ namespace EChargeIIApp.ETSConfiguration
             Dpt14_056 = 1,
         }
 
+        /// <summary>
+        /// Codes of the common current DPT (bits 8-11 of parameter 1) that need a name.
+        /// </summary>
+        public static class CommonCurrentDptCode
+        {
+            /// <summary>
+            /// DPT 7.012, mA as an unsigned 16-bit value.
+            /// </summary>
+            public const byte Uint16 = 1;
+        }
+
         //NUMBERED PARAMETERS
 
         //channel A
