@@ -31,17 +31,36 @@ namespace EChargeII.Tests.App
             return run;
         }
 
+        /// <summary>
+        /// Sends the meter current in A on all three phases.
+        /// </summary>
+        private static void Meter(AppRun run, double amperes)
+        {
+            run.Send(10, amperes);
+            run.Send(11, amperes);
+            run.Send(12, amperes);
+        }
+
+        /// <summary>
+        /// Starts the app with one charging slot, raises it to 6.5 A by meter 20 A and returns the
+        /// number of setpoints written to CO 61 so far.
+        /// </summary>
+        private static int StartRaised(AppRun run, params uint[] cos)
+        {
+            run.StartWithDevice(cos);
+            Meter(run, 20.0);
+            run.WaitWrite(61, 6.5);
+            return run.Written(61).Count;
+        }
+
         [Fact]
         public void MeterCurrentsInAmpereOnThreePhasesRaiseTheSetpoint()
         {
             using (var run = DlmRun())
             {
-                run.StartDevice();
-                run.Start();
+                run.StartWithDevice();
                 run.WaitWrite(61, 6.0);
-                run.Send(10, 20.0);
-                run.Send(11, 20.0);
-                run.Send(12, 20.0);
+                Meter(run, 20.0);
                 run.WaitDeviceWrite(5004, 6500);
                 run.WaitWrite(61, 6.5);
                 Assert.Equal(new object[] { false }, run.Written(8));
@@ -57,8 +76,7 @@ namespace EChargeII.Tests.App
                 run.Params[6] = 0;
                 run.Linked.Remove(11);
                 run.Linked.Remove(12);
-                run.StartDevice();
-                run.Start();
+                run.StartWithDevice();
                 run.WaitWrite(8, false);
                 // 9.2 kW = 40 A: 28.8 - (40 - 10) = -1.2 A, 11.2 A below the charging 10 A.
                 run.Send(10, 9.2);
@@ -75,14 +93,7 @@ namespace EChargeII.Tests.App
         {
             using (var run = DlmRun())
             {
-                run.Link(13);
-                run.StartDevice();
-                run.Start();
-                run.Send(10, 20.0);
-                run.Send(11, 20.0);
-                run.Send(12, 20.0);
-                run.WaitWrite(61, 6.5);
-                var sent = run.Written(61).Count;
+                var sent = StartRaised(run, 13);
                 run.Send(13, true);
                 run.WaitWrite(61, 6.0, skip: sent);
                 Assert.Equal((ushort)6000, run.DeviceWrites(5004).Last());
@@ -95,9 +106,7 @@ namespace EChargeII.Tests.App
             using (var run = DlmRun(p1: 0x38000000))
             {
                 run.Params[18] = 2;
-                run.Link(20);
-                run.StartDevice();
-                run.Start();
+                run.StartWithDevice(20);
                 run.WaitWrite(8, false);
                 run.WaitWrite(8, true);
                 run.WaitWrite(9, "MeterTimeout");
@@ -122,9 +131,7 @@ namespace EChargeII.Tests.App
                 }
                 run.Start();
                 run.WaitDeviceWrite(5004, 6000, 1);
-                run.Send(10, 10.0);
-                run.Send(11, 10.0);
-                run.Send(12, 10.0);
+                Meter(run, 10.0);
                 run.WaitDeviceWrite(5004, 6500, 1);
                 Thread.Sleep(1000);
                 Assert.DoesNotContain((ushort)6500, run.DeviceWrites(5004, 0));
@@ -136,14 +143,7 @@ namespace EChargeII.Tests.App
         {
             using (var run = DlmRun())
             {
-                run.Link(55, 56);
-                run.StartDevice();
-                run.Start();
-                run.Send(10, 20.0);
-                run.Send(11, 20.0);
-                run.Send(12, 20.0);
-                run.WaitWrite(61, 6.5);
-                var sent = run.Written(61).Count;
+                var sent = StartRaised(run, 55, 56);
                 run.Send(55, false);
                 run.WaitDeviceWrite(5014, 0);
                 run.WaitWrite(56, true);
@@ -156,14 +156,7 @@ namespace EChargeII.Tests.App
         {
             using (var run = DlmRun())
             {
-                run.Link(1);
-                run.StartDevice();
-                run.Start();
-                run.Send(10, 20.0);
-                run.Send(11, 20.0);
-                run.Send(12, 20.0);
-                run.WaitWrite(61, 6.5);
-                var sent = run.Written(61).Count;
+                var sent = StartRaised(run, 1);
                 run.Send(1, false);
                 run.WaitWrite(61, 6.0, skip: sent);
                 run.Send(1, true);

@@ -18,9 +18,7 @@ namespace EChargeII.Tests.App
         {
             using (var run = new AppRun())
             {
-                run.Link(51, 52);
-                run.StartDevice();
-                run.Start();
+                run.StartWithDevice(51, 52);
                 run.WaitWrite(8, false);
                 run.WaitWrite(94, false);
                 run.WaitWrite(80, "12345");
@@ -49,9 +47,7 @@ namespace EChargeII.Tests.App
         {
             using (var run = new AppRun())
             {
-                run.Link(55, 56);
-                run.StartDevice();
-                run.Start();
+                run.StartWithDevice(55, 56);
                 run.WaitWrite(56, false);
                 run.Send(55, false);
                 run.WaitDeviceWrite(5014, 0);
@@ -67,9 +63,7 @@ namespace EChargeII.Tests.App
         {
             using (var run = new AppRun())
             {
-                run.Link(59);
-                run.StartDevice();
-                run.Start();
+                run.StartWithDevice(59);
                 run.WaitWrite(94, false);
                 run.Send(59, true);
                 run.WaitDeviceWrite(5012, 0);
@@ -81,9 +75,7 @@ namespace EChargeII.Tests.App
         {
             using (var run = new AppRun())
             {
-                run.Link(60, 61);
-                run.StartDevice();
-                run.Start();
+                run.StartWithDevice(60, 61);
                 run.WaitWrite(61, 10.0);
                 run.Send(60, 3);
                 run.WaitDeviceWrite(5004, 6000);
@@ -102,9 +94,7 @@ namespace EChargeII.Tests.App
         {
             using (var run = new AppRun())
             {
-                run.Link(1, 2, 56);
-                run.StartDevice();
-                run.Start();
+                run.StartWithDevice(1, 2, 56);
                 run.WaitWrite(56, false);
                 run.Send(1, false);
                 run.WaitDeviceWrite(5014, 0);
@@ -124,10 +114,10 @@ namespace EChargeII.Tests.App
             {
                 run.Params[19] = 6;
                 run.Params[39] = 8;
-                run.Link(1, 2, 60);
-                run.StartDevice();
-                run.Start();
+                run.StartWithDevice(1, 2, 60, 61);
                 run.WaitWrite(94, false);
+                // The first read-back (10 A) must be in before the setpoint, or it becomes the target.
+                run.WaitWrite(61, 10.0);
                 run.Send(60, 12);
                 run.WaitDeviceWrite(5004, 12000);
                 run.Send(1, false);
@@ -148,9 +138,7 @@ namespace EChargeII.Tests.App
             {
                 run.Params[15] = 32;
                 run.Params[18] = 30;
-                run.Link(55);
-                run.StartDevice();
-                run.Start();
+                run.StartWithDevice(55);
                 run.WaitWrite(8, true);
                 run.WaitWrite(9, "InitError");
                 run.WaitLed(1);
@@ -203,8 +191,7 @@ namespace EChargeII.Tests.App
                 run.Link(2, 10, 11, 12);
                 run.Linked[1] = true;
                 run.Linked[55] = false;
-                run.StartDevice();
-                run.Start();
+                run.StartWithDevice();
                 run.WaitDeviceWrite(5014, 0);
                 run.WaitWrite(2, true);
                 Assert.Equal(new uint[] { 1, 10, 11, 12, 55 }, run.Reads.ToArray());

@@ -63,7 +63,7 @@ namespace EChargeII.Tests.App
 
         /// <summary>
         /// A Keba device for slot k (0-based): charging, car plugged in, 10 A per phase, setpoint
-        /// read-back 10 A; identify registers only when identifiable.
+        /// read-back 10 A until a setpoint is written; identify registers only when identifiable.
         /// </summary>
         public DataStore StartDevice(uint k = 0, bool identifiable = true)
         {
@@ -91,6 +91,11 @@ namespace EChargeII.Tests.App
             }
             store.HoldingRegistersWritten += (address, values) =>
             {
+                if (address == 5004)
+                {
+                    // The station's setpoint read-back follows the setpoint written.
+                    store.HoldingRegisters[1101] = values[0];
+                }
                 lock (_deviceWrites)
                 {
                     _deviceWrites.Add(new[] { (ushort)k, address }.Concat(values).ToArray());
@@ -129,6 +134,16 @@ namespace EChargeII.Tests.App
             App = new IscApp();
             App.Init(this);
             App.Run();
+        }
+
+        /// <summary>
+        /// Links the COs, starts the device of slot 0 and then the app.
+        /// </summary>
+        public void StartWithDevice(params uint[] cos)
+        {
+            Link(cos);
+            StartDevice();
+            Start();
         }
 
         public void Send(uint co, object value)

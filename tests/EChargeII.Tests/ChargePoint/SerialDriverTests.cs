@@ -25,21 +25,7 @@ namespace EChargeII.Tests.ChargePoint
                 var errors = new ErrorRecorder();
                 using (var cp = new ChargePointABL(1, 1, Limits, errors.Callbacks, null))
                 {
-                    ChargePointStatus? status = null;
-                    CurrentValue currentL1 = null;
-                    string firmware = null;
-                    cp.StatusChanged += (s, e) => status = e.Value;
-                    cp.ChargingCurrentL1Changed += (s, e) => currentL1 = e.Value;
-                    cp.FirmwareVersionChanged += (s, e) => firmware = e.Value.Value;
-
-                    cp.InitModbusConnection(manager);
-                    cp.StartConnecting();
-
-                    Assert.Equal(ChargePointErrors.NoChargePointError, errors.Last(0));
-                    Assert.True(Wait.Until(() => status != null && currentL1 != null && firmware != null));
-                    Assert.Equal(ChargePointStatus.Charging, status);
-                    Assert.Equal(10, currentL1.AsAmpere, 6);
-                    Assert.Equal("2.3", firmware);
+                    TestDevice.AssertConnectsCharging(cp, manager, errors, "2.3");
 
                     cp.SetChargingCurrentSetpoint(new CurrentValue(10));
                     Assert.Equal(new ushort[] { 166 }, device.LastWrite(1, 20)); // duty 16.6 %

@@ -8,8 +8,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using ChargePoint;
+using ChargePoint.Interfaces;
+using ErrorHandler;
 using Modbus.Data;
 using Modbus.Device;
+using ModbusCommunicationManager;
+using UnitValues;
+using Xunit;
 
 namespace EChargeII.Tests.ChargePoint
 {
@@ -108,6 +113,30 @@ namespace EChargeII.Tests.ChargePoint
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>
+        /// Connects a driver and checks what the families report alike: no error, then status
+        /// Charging, 10 A on L1 and the firmware. connected runs right after connecting.
+        /// </summary>
+        public static void AssertConnectsCharging(IChargePoint cp, IModbusCommunicationManager manager, ErrorRecorder errors, string firmware, Action connected = null)
+        {
+            ChargePointStatus? status = null;
+            CurrentValue currentL1 = null;
+            string version = null;
+            cp.StatusChanged += (s, e) => status = e.Value;
+            cp.ChargingCurrentL1Changed += (s, e) => currentL1 = e.Value;
+            cp.FirmwareVersionChanged += (s, e) => version = e.Value.Value;
+
+            cp.InitModbusConnection(manager);
+            cp.StartConnecting();
+
+            connected?.Invoke();
+            Assert.Equal(ChargePointErrors.NoChargePointError, errors.Last(0));
+            Assert.True(Wait.Until(() => status != null && currentL1 != null && version != null));
+            Assert.Equal(ChargePointStatus.Charging, status);
+            Assert.Equal(10, currentL1.AsAmpere, 6);
+            Assert.Equal(firmware, version);
         }
 
         /// <summary>
