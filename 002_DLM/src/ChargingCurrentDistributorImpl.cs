@@ -80,9 +80,9 @@ namespace DLM
             // Charge points that are not allowed are pinned to their minimum before any
             // distribution, so they never receive a share.
             SetChargepointsToMinLimit(_chargepoints.Where(l => !l.Value.Allowed));
-            // Taken as a list once, so every later step works on the same allowed points and can
-            // remove the ones it has served.
-            var allowedChargepoints = _chargepoints.Where(l => l.Value.Allowed).ToList();
+            // This is a lazy query; it is re-read on every enumeration, so it reflects Allowed
+            // values at the time each later step runs.
+            var allowedChargepoints = _chargepoints.Where(l => l.Value.Allowed);
             // Only the amount above the sum of the allowed minimums is shared. Example: base 32 A,
             // two allowed points at 6 A minimum, leaves 20 A to distribute.
             var allowedCurrent = _baseCurrent - SumMinCurrentFromAllChargepoints(allowedChargepoints);

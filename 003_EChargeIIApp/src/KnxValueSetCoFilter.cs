@@ -3,19 +3,19 @@ using EChargeIIApp.Values;
 
 namespace EChargeIIApp
 {
-   /// <summary>
-   /// A dependent CO is sent only while the last set state of CoNumber is one of AllowedStates.
-   /// </summary>
-   public class KnxValueSetCoFilter
-   {
-      public KnxValueSetCoFilter(uint coNumber, List<ValueSetState> allowedStates)
-      {
-         CoNumber = coNumber;
-         AllowedStates = allowedStates;
-      }
+    /// <summary>
+    /// A dependent CO is sent only while the last set state of CoNumber is one of AllowedStates.
+    /// </summary>
+    public class KnxValueSetCoFilter
+    {
+        public KnxValueSetCoFilter(uint coNumber, List<ValueSetState> allowedStates)
+        {
+            CoNumber = coNumber;
+            AllowedStates = allowedStates;
+        }
 
-      public uint CoNumber { get; }
+        public uint CoNumber { get; }
 
-      public List<ValueSetState> AllowedStates { get; }
-   }
+        public List<ValueSetState> AllowedStates { get; }
+    }
 }

@@ -1,21 +1,21 @@
 namespace EChargeIIApp
 {
-   /// <summary>
-   /// One value received from the bus, queued for the request handler.
-   /// </summary>
-   public class ReqData
-   {
-      public ReqData(uint reqId, uint co, object value)
-      {
-         ReqId = reqId;
-         CO = co;
-         Value = value;
-      }
+    /// <summary>
+    /// One value received from the bus, queued for the request handler.
+    /// </summary>
+    public class ReqData
+    {
+        public ReqData(uint reqId, uint co, object value)
+        {
+            ReqId = reqId;
+            CO = co;
+            Value = value;
+        }
 
-      public uint ReqId { get; }
+        public uint ReqId { get; }
 
-      public uint CO { get; }
+        public uint CO { get; }
 
-      public object Value { get; }
-   }
+        public object Value { get; }
+    }
 }

@@ -7,6 +7,7 @@ using ChargePoint.Implementations.ChargePointAlfen;
 using ChargePoint.Interfaces;
 using Modbus.Device;
 using ModbusCommunicationManager;
+using Modbus;
 
 namespace ChargePoint.Implementations
 {

@@ -2,19 +2,19 @@ using IIscAppLoaderInterfaces;
 
 namespace EChargeIIApp.Values
 {
-   /// <summary>
-   /// A KNX time of day (DPT 10.001).
-   /// </summary>
-   public class DptTimeOfDayValue : ValueBase<DptTimeOfDay>
-   {
-      public DptTimeOfDayValue(DptTimeOfDay? value, ValueSettings settings)
-         : base(value.HasValue, value.GetValueOrDefault(), settings)
-      {
-      }
+    /// <summary>
+    /// A KNX time of day (DPT 10.001).
+    /// </summary>
+    public class DptTimeOfDayValue : ValueBase<DptTimeOfDay>
+    {
+        public DptTimeOfDayValue(DptTimeOfDay? value, ValueSettings settings)
+            : base(value.HasValue, value.GetValueOrDefault(), settings)
+        {
+        }
 
-      protected override DptTimeOfDay Convert(object newVal)
-      {
-         return (DptTimeOfDay)newVal;
-      }
-   }
+        protected override DptTimeOfDay Convert(object newVal)
+        {
+            return (DptTimeOfDay)newVal;
+        }
+    }
 }

@@ -7,6 +7,7 @@ using UnitValues;
 using ChargePoint.Interfaces;
 using ChargePoint.Exceptions;
 using ChargePoint.Events;
+using Modbus.Data;
 using System.Collections.Generic;
 using ErrorHandler;
 
