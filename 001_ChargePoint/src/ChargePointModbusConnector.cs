@@ -70,11 +70,11 @@ namespace ChargePoint
                 // Disconnected again.
                 if (_reconnecting)
                 {
-                    _logger.Debug("Connection to the charge point still unavailable. Will reconnect in 30s.");
+                    _logger?.Debug("Connection to the charge point still unavailable. Will reconnect in 30s.");
                     return;
                 }
 
-                _logger.Error("Connection to charge point lost. Try reconnection every 30s.");
+                _logger?.Error("Connection to charge point lost. Try reconnection every 30s.");
 
                 _client.SetConnected(false);
                 _client.CallStopPolling();
@@ -143,7 +143,7 @@ namespace ChargePoint
             // Without a client nothing is tried and no retry is scheduled.
             if (_client == null)
             {
-                _logger.Error("No client configured.");
+                _logger?.Error("No client configured.");
                 return false;
             }
 

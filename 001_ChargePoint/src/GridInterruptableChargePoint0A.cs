@@ -254,14 +254,12 @@ namespace ChargePoint
             }
         }
 
-        /// <summary>
-        /// Reads the field twice without a local copy, unlike the KNX raiser below.
-        /// </summary>
         private void OnGridInterruptionStateChanged(InterruptionStateEventArgs e)
         {
-            if (GridInterruptionEvent != null)
+            var handler = GridInterruptionEvent;
+            if (handler != null)
             {
-                GridInterruptionEvent(this, e);
+                handler(this, e);
             }
         }
         private void OnInterruptionStateChanged(InterruptionStateEventArgs e)

@@ -32,13 +32,8 @@ namespace ChargePoint
         public override int GetHashCode()
         {
             var hashCode = -1704098291;
+            // The port is not hashed: a config that ignores it equals one with any port.
             hashCode = hashCode * -1521134295 + EqualityComparer<System.Net.IPAddress>.Default.GetHashCode(Address);
-            // The port is hashed only when this side doesn't ignore it, so two equal configs where
-            // only one ignores the port can hash differently.
-            if (!IgnorePortOnCompare)
-            {
-                hashCode = hashCode * -1521134295 + Port.GetHashCode();
-            }
             return hashCode;
         }
     }

@@ -42,7 +42,7 @@ namespace DLM
         {
             _errorActiveTimer = timer;
             _logger = LogManager.GetLogger(GetType().FullName + "[<unknown>]: ");
-            // This constructor leaves the timer's interval and AutoReset to the caller.
+            // This constructor leaves AutoReset to the caller; Configure sets the interval.
             _errorActiveTimer.Elapsed += ErrorActiveTimerElapsed;
         }
 
@@ -50,9 +50,9 @@ namespace DLM
         {
             _logger = LogManager.GetLogger(GetType().FullName + "[" + slot + "]: ");
             _slot = slot;
-            // Divides the 90 s default by the ratio. Example: a ratio of 10 gives 9 s. The timer's
-            // Interval is set only in the constructor and is not updated here.
+            // Divides the 90 s default by the ratio. Example: a ratio of 10 gives 9 s.
             _delayedErrorInterval = TimeSpan.FromSeconds(90.0 / timeScalingRatio);
+            _errorActiveTimer.Interval = _delayedErrorInterval.TotalMilliseconds;
         }
 
         public void ChargePointErrorChanged(InternalChargePointErrorState errorActive)

@@ -102,7 +102,7 @@ namespace DLM
 
             lock (_accessLock)
             {
-                // The aggregate starts at true, so with no slots the result is Off.
+                // The aggregate starts at true, so with no slots the result is Threshold1A.
                 newMode = _slotToIdleOrNotAllowed.Aggregate(true, (current, pair) => current && pair.Value) ? OvercurrentProtectionMode.Threshold1A : OvercurrentProtectionMode.Threshold10A;
                 // _currentMode starts null, so the first evaluation always raises an event.
                 if (newMode.Equals(_currentMode))

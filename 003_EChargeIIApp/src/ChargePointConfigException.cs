@@ -21,7 +21,9 @@ namespace EChargeIIApp
         }
 
         public ChargePointConfigException(string message, Exception innerException) : base(message, innerException)
-        {}
+        {
+            SlotsWithConfigError = new List<uint>();
+        }
 
         /// <summary>
         /// Slots are appended to the message, e.g. "Bad limits" with slots 1 and 3 gives "Bad

@@ -99,6 +99,7 @@ namespace EChargeIIApp
 
 				for (uint i = 0; i < etsConfiguration.EtsChargePoints.Length; ++i)
 				{
+					IGridInterruptableChargePoint cp = null;
 					try
 					{
 						var etsCp = etsConfiguration.EtsChargePoints[i];
@@ -110,8 +111,6 @@ namespace EChargeIIApp
 						}
 
 						Logger.Info($"   Slot {i + 1}: {etsCp.ChargePointType:G}");
-
-						IGridInterruptableChargePoint cp = null;
 
 						if (GetTransportType(etsCp) == TransportType.Serial && etsCp.ModbusClientId == 0)
 						{
@@ -156,7 +155,11 @@ namespace EChargeIIApp
 							}
 							else
 							{
-								modbusClientIdsInUse.Add(etsCp.ModbusClientId);
+								// Only serial slots take a Modbus client id on the shared line.
+								if (GetTransportType(etsCp) == TransportType.Serial)
+								{
+									modbusClientIdsInUse.Add(etsCp.ModbusClientId);
+								}
 								skip = false;
 							}
 
@@ -199,8 +202,8 @@ namespace EChargeIIApp
 								ActiveCommunicationObjectList = GetActiveChargePointCo(coNumberOffset)
 							};
 
-							// Runs before the entry is stored. If it throws, the slot gets no key
-							// in the collection and is reported as failed.
+							// Runs before the entry is stored. If it throws, the slot is stored as
+							// empty and reported as failed.
 							cp.InitModbusConnection(_commManager);
 							Logger.Info("   Modbus initialized successfully");
 
@@ -215,6 +218,7 @@ namespace EChargeIIApp
 					catch (EChargeSerialPortDefectException ex)
 					{
 						Logger.Fatal($"Create charge point {i + 1} failed: {ex.Message}");
+						cp?.Dispose();
 						// A defective serial port aborts the whole run, because no remaining slot
 						// could use the bus.
 						throw;
@@ -222,14 +226,18 @@ namespace EChargeIIApp
 					catch (NullReferenceException ex)
 					{
 						Logger.Fatal($"Create charge point {i + 1} failed: {ex.Message}");
-						// Failed slots get no key at all, unlike unused slots, which get a null
-						// value.
+						// Failed slots are stored as empty, like unused slots, so every slot
+						// keeps its key.
+						cp?.Dispose();
+						ChargePointEntryCollection[i] = null;
 						failedChargePointCreations.Add(i + 1);
 						continue;
 					}
 					catch (Exception ex)
 					{
 						Logger.Fatal($"Create charge point {i + 1} failed.", ex);
+						cp?.Dispose();
+						ChargePointEntryCollection[i] = null;
 						failedChargePointCreations.Add(i + 1);
 						continue;
 					}

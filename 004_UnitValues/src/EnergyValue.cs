@@ -88,14 +88,9 @@ namespace UnitValues
 
         public override int GetHashCode()
         {
-            unchecked
-            {
-                // https://docs.microsoft.com/de-de/dotnet/api/system.object.gethashcode?redirectedfrom=MSDN&view=netframework-4.7.2#Object_GetHashCode
-                var hashCode = -177567199;
-                hashCode = hashCode * -1521134295 + Value.GetHashCode();
-                hashCode = hashCode * -1521134295 + Unit.GetHashCode();
-                return hashCode;
-            }
+            // Equals takes values within a tolerance, and in either unit, as equal, so only the sign
+            // is sure to be the same for them. NaN equals only NaN.
+            return double.IsNaN(Value) ? double.NaN.GetHashCode() : Math.Sign(Value);
         }
 
         public string ToWattHourString()

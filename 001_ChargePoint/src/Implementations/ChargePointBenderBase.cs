@@ -802,7 +802,7 @@ namespace ChargePoint.Implementations
                 : OperatingState.Stopped));
 
             // Forward the car connection to the monitoring only if the state changed
-            if (!_lastCarConnectionState.HasValue || _lastCarConnectionState != carConnection || _lastChargingState != charging)
+            if (!_lastChargingState.HasValue || _lastCarConnectionState != carConnection || _lastChargingState != charging)
             {
                 _lastCarConnectionState = carConnection;
                 _lastChargingState = charging;

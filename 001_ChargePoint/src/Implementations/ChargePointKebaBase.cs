@@ -311,20 +311,15 @@ namespace ChargePoint.Implementations
             {
                 this.modbusMaster.WriteSingleRegister((byte)this.ClientId, register, value);
             }
-            catch (IOException e)
+            catch (IOException e) when (e.Message.StartsWith("Unexpected start address in response. Expected ") && e.Message.EndsWith(", received 1024."))
             {
                 // Swallow exception from NModbus4 library, which occurs when charge station forgets to
                 // echo "StartingAddress" in response
                 // "Unexpected start address in response. Expected 5014, received 1024."
-                if (!e.Message.StartsWith("Unexpected start address in response. Expected ") || !e.Message.EndsWith(", received 1024."))
-                {
-                    throw;
-                }
             }
             catch (Exception ex)
             {
-                // A rethrown IOException from the handler above does not land here, since sibling
-                // catch clauses do not catch each other's throws; it leaves the method.
+                // Any other IOException lands here as a connection error.
                 if ((ex is InvalidOperationException) ||
                     (ex is TimeoutException) ||
                     (ex is IOException))

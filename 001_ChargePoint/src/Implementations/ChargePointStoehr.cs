@@ -192,7 +192,9 @@ namespace ChargePoint.Implementations
 				if (!WriteDefaultChargeCurrent(true))
 					throw new ChargePointNotReachableException("Charge point not reachable (Writing default current failed)");
 
-				var isTimeoutException = false;
+				// A read skipped because the station is locked or interrupted counts as the locked
+				// station's timeout.
+				var isTimeoutException = _cpIsLocked || Interruption == InterruptionState.Interrupted;
 
 				// Read charing Current (6A)
 				if (ReadRegisters(1, 1, (register, ex) =>

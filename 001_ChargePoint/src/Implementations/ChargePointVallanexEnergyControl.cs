@@ -504,45 +504,50 @@ namespace ChargePoint.Implementations
         /// </summary>
         private void ReadChargingCurrentSetpoint()
         {
-            var regs = ReadHoldingRegisters(MODBUS_HOLDING_REGISTER_CURRENTMAX, 1, HandleReadException);
             CurrentValue chargingCurrentSetpoint = null;
-            if (regs != null)
+            // The read and the cache update hold the setpoint lock, so a setpoint set meanwhile is
+            // not overwritten by the older device value.
+            lock (_currentSetpointLock)
             {
-                var chargingCurrent = new CurrentValue(regs[0] * 100, CurrentUnit.MilliAmpere);
-                /* During interruption we are not allowed to change the setpoint - as this would remove the interruption
-                 * Read the charge point's setpoint and save it for when initiate the interruption
-                 */
-                if (Interruption == InterruptionState.Interrupted)
+                var regs = ReadHoldingRegisters(MODBUS_HOLDING_REGISTER_CURRENTMAX, 1, HandleReadException);
+                if (regs != null)
                 {
-                    if (chargingCurrent.AsAmpere != 0)
+                    var chargingCurrent = new CurrentValue(regs[0] * 100, CurrentUnit.MilliAmpere);
+                    /* During interruption we are not allowed to change the setpoint - as this would remove the interruption
+                     * Read the charge point's setpoint and save it for when initiate the interruption
+                     */
+                    if (Interruption == InterruptionState.Interrupted)
                     {
-                        if (LoadCurrentLimits.PushIntoLimits(ref chargingCurrent)) 
+                        if (chargingCurrent.AsAmpere != 0)
                         {
-                          Logger.Info($"Limiting CurrentSetpoint to ETS ChargeCurrent limit {chargingCurrent}.");
+                            if (LoadCurrentLimits.PushIntoLimits(ref chargingCurrent)) 
+                            {
+                              Logger.Info($"Limiting CurrentSetpoint to ETS ChargeCurrent limit {chargingCurrent}.");
+                            }
+                            _chargeCurrentSetpoint = chargingCurrent;
+                            Logger.Info($"Storing '{_chargeCurrentSetpoint}' as new value and set interruption state.");
+                            SetChargingCurrentSetpoint(0);
                         }
+                        // While interrupted, subscribers see the cached resume setpoint, not the 0
+                        // held in the register.
+                        chargingCurrentSetpoint = _chargeCurrentSetpoint;
+                    }
+                    else
+                    {
+                        chargingCurrentSetpoint = chargingCurrent;
+                        // Push into range and enforce ETS ChargeCurrentLimit
+                        if (chargingCurrent.AsAmpere != 0)
+                        {
+                            if (LoadCurrentLimits.PushIntoLimits(ref chargingCurrent))
+                            {
+                              Logger.Info($"Enforcing CurrentSetpoint to ETS ChargeCurrent limit {chargingCurrent}.");
+                              SetChargingCurrentSetpoint(chargingCurrent);
+                            }
+                        }
+                        // The cache always follows the device value, limited when nonzero, so resuming
+                        // after an interruption restores it.
                         _chargeCurrentSetpoint = chargingCurrent;
-                        Logger.Info($"Storing '{_chargeCurrentSetpoint}' as new value and set interruption state.");
-                        SetChargingCurrentSetpoint(0);
                     }
-                    // While interrupted, subscribers see the cached resume setpoint, not the 0
-                    // held in the register.
-                    chargingCurrentSetpoint = _chargeCurrentSetpoint;
-                }
-                else
-                {
-                    chargingCurrentSetpoint = chargingCurrent;
-                    // Push into range and enforce ETS ChargeCurrentLimit
-                    if (chargingCurrent.AsAmpere != 0)
-                    {
-                        if (LoadCurrentLimits.PushIntoLimits(ref chargingCurrent))
-                        {
-                          Logger.Info($"Enforcing CurrentSetpoint to ETS ChargeCurrent limit {chargingCurrent}.");
-                          SetChargingCurrentSetpoint(chargingCurrent);
-                        }
-                    }
-                    // The cache always follows the device value, limited when nonzero, so resuming
-                    // after an interruption restores it.
-                    _chargeCurrentSetpoint = chargingCurrent;
                 }
             }
             if (chargingCurrentSetpoint != null)
@@ -721,9 +726,9 @@ namespace ChargePoint.Implementations
             }
             else
             {
-                // The cast drops fractional amperes, so a cached 6.5 A setpoint is written as 6 A,
-                // which is register value 60.
-                if (SetChargingCurrentSetpoint((ushort)_chargeCurrentSetpoint.AsAmpere))
+                // The cached setpoint is written in tenths of an ampere, so 6.5 A is register value
+                // 65.
+                if (WriteRegister(MODBUS_HOLDING_REGISTER_CURRENTMAX, Convert.ToUInt16(_chargeCurrentSetpoint.AsMilliAmpere / 100.0)))
                 {
                     Interruption = InterruptionState.Continued;
                 }

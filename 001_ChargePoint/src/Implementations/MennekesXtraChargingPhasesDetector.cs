@@ -46,13 +46,14 @@ namespace ChargePoint.Implementations
 
 		public void Reset()
 		{
-			// This only logs when the count actually changes. The setpoint and the counters are
-			// left as they are.
+			// This only logs when the count actually changes. The setpoint is cleared, so detection
+			// waits for the next setpoint and its delay.
 			if (Phases != 1)
 			{
 				Logger.Info("ChargingPhasesDetector reset to 1 Phases");
 				Phases = 1;
 			}
+			_chargingCurrentSetpoint = null;
 		}
 
 		public void Detect(CurrentValue currentSum)

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using EChargeIIApp;
+using EChargeIIApp.ETSConfiguration;
+using IIscAppLoaderInterfaces;
 using Xunit;
 
 namespace EChargeII.Tests.App
@@ -149,8 +151,10 @@ namespace EChargeII.Tests.App
             }
         }
 
-        [Fact]
-        public void Job13_TwoSerialSlotsWithOneModbusIdAreAConfigError()
+        [Theory]
+        [InlineData(2, 1)] // both slots serial: a config error
+        [InlineData(0, 0)] // slot 1 unused: its Modbus id is taken by no one
+        public void Job13_TwoSerialSlotsWithOneModbusIdAreAConfigError(int slot1Manufacturer, int slot1Model)
         {
             var port = "/tmp/echarge-app-tests-" + Process.GetCurrentProcess().Id;
             var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={port}-device") { UseShellExecute = false });
@@ -160,7 +164,8 @@ namespace EChargeII.Tests.App
             {
                 using (var run = new AppRun(slots: 2))
                 {
-                    run.Params[27] = 2;
+                    run.Params[27] = slot1Manufacturer;
+                    run.Params[28] = slot1Model;
                     run.Params[57] = 2;
                     for (var i = 0; i < 50 && !File.Exists(port); i++)
                     {
@@ -168,6 +173,12 @@ namespace EChargeII.Tests.App
                     }
                     settings["SerialPortName"] = port;
                     run.Start();
+                    if (slot1Manufacturer == 0)
+                    {
+                        run.WaitWrite(8, false);
+                        Assert.DoesNotContain("ConfigError", run.Written(145));
+                        return;
+                    }
                     run.WaitWrite(144, true);
                     run.WaitWrite(145, "ConfigError");
                     run.WaitWrite(8, true);
@@ -180,6 +191,26 @@ namespace EChargeII.Tests.App
                 socat.Kill();
                 File.Delete(port);
                 File.Delete(port + "-device");
+            }
+        }
+
+        [Fact]
+        public void FailedMiddleSlotKeepsItsKeyAndTheLaterSlotsFound()
+        {
+            using (var run = new AppRun(slots: 3))
+            {
+                run.Params[28 + 30] = 9; // slot 2: a Keba model that doesn't exist
+                run.Link(150);
+                IIscAppConnector connector = run;
+                var config = new EtsConfiguration();
+                config.ReadConfig(connector.ReadNumberParameter, connector.ReadIpParameter);
+                using (var factory = new ChargePointFactory(connector.IsCoActive, new ModbusCommunicationManager.ModbusCommunicationManager("unused")))
+                {
+                    var ex = Assert.Throws<ChargePointConfigException>(() => factory.CreateChargePoints(config, slot => (e, r) => { }, slot => s => { }));
+                    Assert.Equal(new uint[] { 2 }, ex.SlotsWithConfigError);
+                    Assert.Null(factory.GetChargePointForCo(100).Item1); // slot 2's state
+                    Assert.NotNull(factory.GetChargePointForCo(150).Item1); // slot 3's state
+                }
             }
         }
 

@@ -89,6 +89,34 @@ namespace EChargeII.Tests.ChargePoint
         }
 
         [Fact]
+        public void LinkLostDuringAWriteDisconnectsAndSchedulesTheRetry()
+        {
+            var device = KebaRig.Start(0, 2, 0, 0);
+            var errors = new ErrorRecorder();
+            using (var timer = new Timers.Timer())
+            using (var scheduler = new Scheduler(1))
+            using (var manager = new ModbusCommunicationManager.ModbusCommunicationManager("unused"))
+            using (var cp = new ChargePointKeba(1, device.IpConfig, 1, Limits, scheduler, errors.Callbacks, timer))
+            {
+                cp.InitModbusConnection(manager);
+                cp.StartConnecting();
+                cp.StopConnecting(); // no polls, so the write is the first to meet the lost link
+
+                device.Dispose();
+                cp.SetChargingCurrentSetpoint(new CurrentValue(10));
+                Assert.Equal(ChargePointErrors.ChargePointErrorNotReachable, errors.Last(0));
+                Assert.True(timer.Enabled);
+            }
+        }
+
+        [Fact]
+        public void ConfigIgnoringThePortIsFoundInAHashSet()
+        {
+            var configs = new HashSet<IPConfig> { new IPConfig { Address = IPAddress.Loopback, Port = 502 } };
+            Assert.Contains(new IPConfig { Address = IPAddress.Loopback, Port = 1502, IgnorePortOnCompare = true }, configs);
+        }
+
+        [Fact]
         public void StationWithoutIdentificationIsTheWrongCharger()
         {
             using (var device = TestDevice.Tcp(0, 1).Hr(1, 1000, 0, 2)) // no 1018 / 1013

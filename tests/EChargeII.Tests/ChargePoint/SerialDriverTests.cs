@@ -68,6 +68,8 @@ namespace EChargeII.Tests.ChargePoint
                     Assert.Equal(new ushort[] { 12 }, device.LastWrite(2, 3));
                     cp.SwitchInterruptionState(InterruptionState.Interrupted);
                     Assert.Equal(new ushort[] { 1 }, device.LastWrite(2, 4));
+                    cp.StartConnecting(); // a reconnect while paused still identifies the station
+                    Assert.NotEqual(ChargePointErrors.ChargePointErrorWrong, errors.Last(0xFFFF));
                     cp.SwitchInterruptionState(InterruptionState.Continued);
                     Assert.Equal(new ushort[] { 0 }, device.LastWrite(2, 4));
                 }
@@ -101,12 +103,12 @@ namespace EChargeII.Tests.ChargePoint
                     Assert.Equal(ChargePointStatus.Charging, status);
                     Assert.Equal(10, currentL1.AsAmpere, 6);
 
-                    cp.SetChargingCurrentSetpoint(new CurrentValue(10));
-                    Assert.Equal(new ushort[] { 100 }, device.LastWrite(3, 261));
+                    cp.SetChargingCurrentSetpoint(new CurrentValue(10.5));
+                    Assert.Equal(new ushort[] { 105 }, device.LastWrite(3, 261));
                     cp.SwitchInterruptionState(InterruptionState.Interrupted);
                     Assert.Equal(new ushort[] { 0 }, device.LastWrite(3, 261));
                     cp.SwitchInterruptionState(InterruptionState.Continued);
-                    Assert.Equal(new ushort[] { 100 }, device.LastWrite(3, 261));
+                    Assert.Equal(new ushort[] { 105 }, device.LastWrite(3, 261));
                 }
             }
         }

@@ -95,8 +95,8 @@ namespace EChargeII.Tests.DLM
         [Fact]
         public void ChargePointErrorPausesTheRampAtOnce()
         {
-            // Ratio 20: one 0.5 A step every 3.75 s / 20 = 0.19 s. The error's 90 s hold at the
-            // minimum is not scaled and is not waited for here.
+            // Ratio 20: one 0.5 A step every 3.75 s / 20 = 0.19 s; an error that lasts 90 s / 20 =
+            // 4.5 s holds the slot at its minimum.
             using (var rig = Rig(20))
             {
                 rig.Status(1, ChargePointStatus.Charging);
@@ -108,6 +108,9 @@ namespace EChargeII.Tests.DLM
 
                 rig.Dlm.ErrorStateChanged(1, InternalChargePointErrorState.NoError);
                 rig.WaitForSetpoint(1, 16);
+
+                rig.Dlm.ErrorStateChanged(1, InternalChargePointErrorState.Error);
+                rig.WaitUntil(() => rig.Last(1) == 6, "minimum after the scaled delay", 10);
             }
         }
 

@@ -381,8 +381,10 @@ namespace ChargePoint.Implementations.ChargePointAlfen
                     }
 
                     _chargeCurrentSetpoint = state;
+                    // During an interruption the 0 A written above stays the last written value,
+                    // so the valid-time refresh keeps the pause.
+                    _lastChargingCurrentRegisterValue = state;
                 }
-                _lastChargingCurrentRegisterValue = state;
             }
             OnChargingCurrentSetpointChanged(new ChargingCurrentEventArgs(value));
         }
